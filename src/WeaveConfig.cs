@@ -87,15 +87,13 @@ namespace ElementalWeave
                 "Стихия заряда. Cycle: огонь → молния → лёд по кругу (в RoR2 нет стихийных статов урона). DominantOrb: стихия, сфер которой сейчас больше всего (при равенстве — по кругу).");
 
             const string ice = "04 Secondary - Ice Orb";
-            // The orb sections bind here, but the values are stored in Ice, Lightning and Fire.
-            // The IceOrb, LightningOrb and FireOrb classes below hold the same section names, but
-            // these calls leave their Cooldown fields unassigned.
-            Ice.Cooldown = B(ice, "Cooldown", 0.25f,
+            // The orb sections bind here; the values are stored in IceOrb, LightningOrb and FireOrb.
+            IceOrb.Cooldown = B(ice, "Cooldown", 0.25f,
                 "Откат вызова сферы льда, с. Сфера урона не наносит, только копится (максимум 3, новая вытесняет самую старую).");
             const string lightning = "05 Utility - Lightning Orb";
-            Lightning.Cooldown = B(lightning, "Cooldown", 0.25f, "Откат вызова сферы молнии, с.");
+            LightningOrb.Cooldown = B(lightning, "Cooldown", 0.25f, "Откат вызова сферы молнии, с.");
             const string fire = "06 Special - Fire Orb";
-            Fire.Cooldown = B(fire, "Cooldown", 0.25f, "Откат вызова сферы огня, с.");
+            FireOrb.Cooldown = B(fire, "Cooldown", 0.25f, "Откат вызова сферы огня, с.");
 
             const string s1 = "Spell 01 - Icicle (Ice+Ice+Ice)";
             Icicle.Cooldown = B(s1, "Cooldown", 5f, "Откат, с. Сокращается предметами, ускоряющими все навыки.");

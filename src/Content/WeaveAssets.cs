@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
 using ElementalWeave.Core;
-using ElementalWeave.Effects;
 using RoR2;
 using RoR2.Projectile;
 using R2API;
