@@ -70,6 +70,7 @@ internal static class Program
                 World.Frame(FrameStep);
                 Input.Release(Key(words[1]));
                 World.Frame(FrameStep);
+                World.Frame(FrameStep);
                 break;
             case "device":
                 Game.localUser.eventSystem.currentInputSource = words[1] == "gamepad"

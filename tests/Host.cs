@@ -44,11 +44,13 @@ namespace ElementalWeave.Tests
 
         internal static void Run(float seconds) => World.Run(seconds, Frame);
 
+        /// <summary>Down for one frame, then up; the frame after lets a fixed step act on the press.</summary>
         internal static void Tap(KeyCode key)
         {
             Input.Press(key);
             World.Frame(Frame);
             Input.Release(key);
+            World.Frame(Frame);
             World.Frame(Frame);
         }
 
@@ -57,6 +59,7 @@ namespace ElementalWeave.Tests
         {
             Boot();
             foreach (var key in Input.Held.ToList()) Input.Release(key);
+            Game.localUser.userProfile = new UserProfile();
             Game.OpenLoadout();
             foreach (var button in buttons) Assert.True(Game.Click(button), "no button " + button);
             var body = Game.Spawn();

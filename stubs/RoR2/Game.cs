@@ -65,6 +65,7 @@ namespace RoR2
         /// <summary>The loadout screen for the Mage: the panel rebuilds its rows when it opens.</summary>
         public static LoadoutPanelController OpenLoadout()
         {
+            if (loadoutScreen) UnityEngine.Object.DestroyImmediate(loadoutScreen);
             var root = Canvas("LoadoutScreen");
             loadoutScreen = root.gameObject;
             var panel = NewRect("LoadoutPanel", root, new Vector2(1200f, 800f), Vector2.zero).gameObject.AddComponent<LoadoutPanelController>();
@@ -83,7 +84,7 @@ namespace RoR2
             stage.Clear();
             Solid("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(400f, 1f, 400f));
             Solid("Wall", new Vector3(0f, 5f, 40f), new Vector3(60f, 10f, 1f));
-            Spawn("RoR2/Base/Lemurian/LemurianBody.prefab", new Vector3(0f, 1f, 15f), TeamIndex.Monster);
+            Spawn("RoR2/Base/Lemurian/LemurianBody.prefab", new Vector3(0f, 1f, 8f), TeamIndex.Monster);
             Spawn("RoR2/Base/Golem/GolemBody.prefab", new Vector3(10f, 2f, 20f), TeamIndex.Monster);
             Spawn("RoR2/Base/Titan/TitanBody.prefab", new Vector3(-15f, 4.5f, 30f), TeamIndex.Monster);
             Spawn("RoR2/Base/Commando/CommandoBody.prefab", new Vector3(4f, 1f, 8f), TeamIndex.Player);

@@ -76,6 +76,7 @@ namespace UnityEngine
             inWorld = !World.BuildingPrefabs;
             bool rect = types.Contains(typeof(RectTransform));
             AttachNew(rect ? new RectTransform() : new Transform());
+            if (inWorld) World.Wake(transform);
             foreach (var t in types)
                 if (t != typeof(RectTransform) && t != typeof(Transform)) AddComponent(t);
         }
@@ -109,6 +110,7 @@ namespace UnityEngine
                 rect.CopyFrom(old);
                 components[0] = rect;
                 rect.gameObject = this;
+                if (inWorld) { World.Forget(old); World.Wake(rect); }
                 return rect;
             }
             foreach (var required in type.GetCustomAttributes<RequireComponent>(true)) { }

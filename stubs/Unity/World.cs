@@ -128,6 +128,8 @@ namespace UnityEngine
             }
         }
 
+        internal static void Forget(Component c) => states.Remove(c);
+
         /// <summary>A prefab-side hierarchy enters the world: every active component wakes.</summary>
         internal static void Enter(GameObject go)
         {
