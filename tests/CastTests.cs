@@ -10,6 +10,8 @@ namespace ElementalWeave.Tests
     /// <summary>Casting the woven spell, and Icicle, Vanish, Ice Wall, Vortex and Tornado.</summary>
     public class CastTests
     {
+        public CastTests() => Host.Boot();
+
         internal static WeaveController Weave => Game.player.GetComponent<WeaveController>();
         internal static CharacterBody Body(string name) => World.All<CharacterBody>().First(b => b.name == name);
 

@@ -14,6 +14,8 @@ namespace ElementalWeave.Tests
     /// <summary>Mark, Fire Imps, Meteor, Sun Beam and Wave.</summary>
     public class SpellTests
     {
+        public SpellTests() => Host.Boot();
+
         private static readonly Element[] MarkOrbs = { Element.Lightning, Element.Lightning, Element.Fire };
 
         [Fact]

@@ -391,10 +391,10 @@ namespace RoR2
 
         public void Jump(float speed)
         {
-            if (!isGrounded) jumpCount++;
+            World.Log("[Jump] " + name + (isGrounded ? "" : " (air jump)"));
+            jumpCount++;
             velocity = new Vector3(velocity.x, speed, velocity.z);
             isGrounded = false;
-            World.Log("[Jump] " + name + (jumpCount > 0 ? " (air jump " + jumpCount + ")" : ""));
         }
 
         private void FixedUpdate()
