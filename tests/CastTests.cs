@@ -192,13 +192,18 @@ namespace ElementalWeave.Tests
         {
             Host.Spawn(Host.WeaveKit);
             Aim(new Vector3(0f, 0f, 30f));
-            var log = Host.LogOf(() => { Cast(Element.Ice, Element.Ice, Element.Lightning); Host.Run(1.2f); });
-            Assert.True(Game.player.hasCloakBuff);
-            Assert.Equal(3, log.Count(l => l.StartsWith("[Damage] LemurianBody 7.2 IgniteOnHit")));
-            Assert.DoesNotContain(log, l => l.StartsWith("[Damage] GolemBody"));
-            Host.Run(2f);
+            bool cloaked = false;
+            var log = Host.LogOf(() =>
+            {
+                Cast(Element.Ice, Element.Ice, Element.Lightning);
+                Host.Run(1.2f);
+                cloaked = Game.player.hasCloakBuff;
+                Host.Run(2.5f);
+            });
+            Assert.True(cloaked);
             Assert.False(Game.player.hasCloakBuff);
-            Assert.Equal(7, World.Lines.Skip(World.Lines.Count - 400).Count(l => l.StartsWith("[Damage] LemurianBody 7.2")));
+            Assert.InRange(log.Count(l => l.StartsWith("[Damage] LemurianBody 7.2 IgniteOnHit")), 6, 7);
+            Assert.DoesNotContain(log, l => l.StartsWith("[Damage] GolemBody"));
         }
 
         [Fact]

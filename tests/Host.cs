@@ -63,6 +63,9 @@ namespace ElementalWeave.Tests
             Game.OpenLoadout();
             foreach (var button in buttons) Assert.True(Game.Click(button), "no button " + button);
             var body = Game.Spawn();
+            // No crits, so damage figures are exact.
+            body.baseCrit = 0f;
+            body.RecalculateStats();
             World.Frame(Frame);
             return body;
         }
