@@ -97,7 +97,8 @@ namespace R2API.Networking.Interfaces
 
     public static class NetMessageExtensions
     {
-        /// <summary>Writes the message; on the host a message to the server is received at once, others go on the wire.</summary>
+        /// <summary>Writes the message; on the host a message to the server is received at once, one to the clients
+        /// goes on the wire while another machine is connected, and a client's message to the server always does.</summary>
         public static void Send(this INetMessage message, NetworkDestination destination)
         {
             if (!NetworkingAPI.Registered.Contains(message.GetType()))
@@ -107,7 +108,7 @@ namespace R2API.Networking.Interfaces
             byte[] bytes = writer.ToArray();
             World.Log("[Net] " + message.GetType().Name + " to " + destination + " (" + bytes.Length + " bytes)");
             if (destination == NetworkDestination.Server && NetworkServer.active) Wire.Receive(message.GetType(), bytes);
-            else Wire.Outbox.Add((destination, message.GetType(), bytes));
+            else if (destination == NetworkDestination.Server || NetworkServer.remotePeer) Wire.Outbox.Add((destination, message.GetType(), bytes));
         }
     }
 }

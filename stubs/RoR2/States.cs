@@ -3,6 +3,7 @@
 // states the mod builds on.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using RoR2;
 using RoR2.Projectile;
@@ -339,7 +340,13 @@ namespace RoR2
             state = next;
             World.Log("[State] " + name + "/" + customName + ": " + next.GetType().Name);
             state.OnEnter();
-            StateSync.Sent?.Invoke(this, next);
+            var body = GetComponent<CharacterBody>();
+            if ((!body || body.hasEffectiveAuthority) && (NetworkServer.active ? NetworkServer.remotePeer : NetworkClient.active))
+            {
+                var writer = new NetworkWriter();
+                next.OnSerialize(writer);
+                StateWire.Outbox.Add((this, next.GetType(), writer.ToArray()));
+            }
         }
 
         private void FixedUpdate()
@@ -360,10 +367,25 @@ namespace RoR2
         }
     }
 
-    /// <summary>Stand-in: hands each state a machine enters to whoever relays it to the other machines.</summary>
-    public static class StateSync
+    /// <summary>Stand-in: the wire for entity states. A state entered on its authority is written here for the
+    /// other machines; delivering it reads it into a new state that the machine enters there.</summary>
+    public static class StateWire
     {
-        public static Action<EntityStateMachine, EntityStates.EntityState> Sent;
+        public static readonly List<(EntityStateMachine machine, Type type, byte[] bytes)> Outbox = new List<(EntityStateMachine, Type, byte[])>();
+
+        public static int Deliver()
+        {
+            var due = Outbox.ToList();
+            Outbox.Clear();
+            foreach (var (machine, type, bytes) in due)
+            {
+                if (!machine) continue;
+                var state = (EntityStates.EntityState)Activator.CreateInstance(type);
+                state.OnDeserialize(new NetworkReader(bytes));
+                machine.SetState(state);
+            }
+            return due.Count;
+        }
     }
 
     public class ChildLocator : MonoBehaviour

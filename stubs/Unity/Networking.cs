@@ -9,6 +9,8 @@ namespace UnityEngine.Networking
     public static class NetworkServer
     {
         public static bool active { get; set; } = true;
+        /// <summary>Stand-in: whether another machine is connected to receive what is sent to clients.</summary>
+        public static bool remotePeer { get; set; }
         private static readonly Dictionary<uint, GameObject> objects = new Dictionary<uint, GameObject>();
         private static readonly Dictionary<GameObject, uint> ids = new Dictionary<GameObject, uint>();
         private static uint nextId;
