@@ -162,6 +162,7 @@ namespace ElementalWeave.Tests
             Host.Tap(KeyCode.Space);
             Host.Run(0.2f);
             Host.Tap(KeyCode.Space);
+            for (int i = 0; i < 5 && !(Machine("Body").state is WeaveBlink); i++) World.Frame(Host.Frame);
             var sent = (WeaveBlink)Machine("Body").state;
             var blink = (WeaveBlink)Received<WeaveBlink>("Body");
             Assert.Equal(sent.travel, blink.travel);
