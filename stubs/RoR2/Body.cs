@@ -197,7 +197,6 @@ namespace RoR2
         }
 
         public bool HasBuff(BuffDef buff) => buff && timedBuffs.Any(b => b.buff == buff);
-        public int GetBuffCount(BuffDef buff) => timedBuffs.Count(b => b.buff == buff);
         public IEnumerable<BuffDef> Buffs => timedBuffs.Select(b => b.buff);
 
         private void FixedUpdate()
@@ -220,7 +219,6 @@ namespace RoR2
         public float health;
         public CharacterBody body { get; private set; }
         public bool alive => health > 0f;
-        public float fullHealth => body ? body.maxHealth : 0f;
 
         private void Awake() { body = GetComponent<CharacterBody>(); }
 

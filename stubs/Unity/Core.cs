@@ -24,7 +24,6 @@ namespace UnityEngine
 
         public string name { get => objectName; set => objectName = value ?? ""; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => id;
         public override string ToString() => name + " (" + GetType().Name + ")";
 
         public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
@@ -41,7 +40,6 @@ namespace UnityEngine
         public static void Destroy(Object obj) => World.QueueDestroy(obj, 0f);
         public static void Destroy(Object obj, float t) => World.QueueDestroy(obj, t);
         public static void DestroyImmediate(Object obj) => World.DestroyNow(obj);
-        public static void DontDestroyOnLoad(Object obj) { }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone.Of(original, null, true, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
@@ -51,9 +49,6 @@ namespace UnityEngine
             => (T)Clone.Of(original, null, true, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
             => (T)Clone.Of(original, parent, true, position, rotation);
-
-        public static T FindObjectOfType<T>() where T : Object
-            => World.Behaviours.OfType<T>().FirstOrDefault(o => o);
     }
 
     public class ScriptableObject : Object
@@ -171,18 +166,13 @@ namespace UnityEngine
         internal override Vector3 Closest(Vector3 p) => transform.position;
     }
 
-    /// <summary>A curve of keys evaluated by smooth interpolation.</summary>
+    /// <summary>An ease-in-out curve between two keys; the stand-in keeps it for whoever draws.</summary>
     public class AnimationCurve
     {
-        private readonly float t0, v0, t1, v1;
-        private AnimationCurve(float t0, float v0, float t1, float v1) { this.t0 = t0; this.v0 = v0; this.t1 = t1; this.v1 = v1; }
+        public readonly float timeStart, valueStart, timeEnd, valueEnd;
+        private AnimationCurve(float t0, float v0, float t1, float v1) { timeStart = t0; valueStart = v0; timeEnd = t1; valueEnd = v1; }
         public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
             => new AnimationCurve(timeStart, valueStart, timeEnd, valueEnd);
-        public float Evaluate(float t)
-        {
-            float u = t1 > t0 ? Mathf.Clamp01((t - t0) / (t1 - t0)) : 1f;
-            return v0 + (v1 - v0) * u * u * (3f - 2f * u);
-        }
     }
 
     public struct Scene
@@ -225,20 +215,7 @@ namespace UnityEngine
         public bool isActiveAndEnabled => enabledSelf && gameObject && gameObject.activeInHierarchy;
     }
 
-    public class MonoBehaviour : Behaviour
-    {
-        public Coroutine StartCoroutine(IEnumerator routine) { World.StartCoroutine(this, routine); return new Coroutine(); }
-        public void Invoke(string methodName, float time) => World.Invoke(this, methodName, time);
-        public static void print(object message) => Debug.Log(message);
-    }
-
-    public sealed class Coroutine { }
-
-    public class WaitForSeconds
-    {
-        internal readonly float seconds;
-        public WaitForSeconds(float seconds) { this.seconds = seconds; }
-    }
+    public class MonoBehaviour : Behaviour { }
 
     public class Transform : Component, IEnumerable
     {
@@ -285,18 +262,8 @@ namespace UnityEngine
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value) * rotation; }
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 eulerAngles => EulerOf(rotation);
-
-        private static Vector3 EulerOf(Quaternion q)
-        {
-            Vector3 f = q * Vector3.forward;
-            float yaw = (float)Math.Atan2(f.x, f.z) * Mathf.Rad2Deg;
-            float pitch = (float)Math.Asin(Mathf.Clamp(-f.y, -1f, 1f)) * Mathf.Rad2Deg;
-            return new Vector3(pitch, yaw, 0f);
-        }
 
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             Vector3 local = Quaternion.Inverse(rotation) * (p - position);
@@ -352,7 +319,6 @@ namespace UnityEngine
             return t;
         }
 
-        public int GetSiblingIndex() => parentTransform ? parentTransform.children.IndexOf(this) : 0;
         public void SetSiblingIndex(int index)
         {
             if (!parentTransform) return;
@@ -360,8 +326,6 @@ namespace UnityEngine
             parentTransform.children.Insert(Mathf.Clamp(index, 0, parentTransform.children.Count), this);
         }
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public bool IsChildOf(Transform other) { for (var t = this; t; t = t.parent) if (t == other) return true; return false; }
     }
 
     public static class Time
@@ -371,16 +335,7 @@ namespace UnityEngine
         public static float fixedTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float unscaledTime => time;
-        public static float unscaledDeltaTime => deltaTime;
         public static int frameCount { get; internal set; }
         internal static bool inFixed;
-    }
-
-    public static class Debug
-    {
-        public static void Log(object message) => World.Log("[Debug] " + message);
-        public static void LogWarning(object message) => World.Log("[Debug:Warning] " + message);
-        public static void LogError(object message) => World.Log("[Debug:Error] " + message);
-        public static void LogException(Exception e) => World.Log("[Debug:Exception] " + e);
     }
 }

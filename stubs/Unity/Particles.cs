@@ -38,7 +38,6 @@ namespace UnityEngine
         public Settings settings = new Settings();
         private readonly List<Particle> alive = new List<Particle>();
         public bool isPlaying { get; private set; }
-        public int particleCount => alive.Count;
 
         public MainModule main => new MainModule(settings);
         public EmissionModule emission => new EmissionModule(settings);

@@ -30,7 +30,6 @@ namespace UnityEngine
             pixels = new Color[width * height];
         }
         public void SetPixels(Color[] colors) { if (colors.Length == pixels.Length) pixels = (Color[])colors.Clone(); }
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
@@ -85,7 +84,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => values[name] = value;
         public float GetFloat(string name) => values.TryGetValue(name, out var v) && v is float f ? f : 0f;
         public void SetFloat(string name, float value) => values[name] = value;
-        public Texture GetTexture(string name) => values.TryGetValue(name, out var v) ? v as Texture : null;
         public void SetTexture(string name, Texture value) => values[name] = value;
     }
 
@@ -108,8 +106,6 @@ namespace UnityEngine
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public void GetPropertyBlock(MaterialPropertyBlock dest) => dest.CopyFrom(block);
         public void SetPropertyBlock(MaterialPropertyBlock source) => block.CopyFrom(source);
-        /// <summary>Stand-in: the value last set through a property block.</summary>
-        public float PropertyFloat(int id) => block.GetFloat(id);
     }
 
     public class MeshRenderer : Renderer { }
@@ -120,13 +116,10 @@ namespace UnityEngine
     public class Light : Behaviour
     {
         public Color color = Color.white;
-        public float intensity = 1f;
-        public float range = 10f;
     }
 
     public class Camera : Behaviour
     {
         public DepthTextureMode depthTextureMode;
-        public float fieldOfView = 60f;
     }
 }

@@ -103,7 +103,6 @@ namespace UnityEngine
     {
         public float alpha = 1f;
         public bool interactable = true;
-        public bool blocksRaycasts = true;
     }
 
     public static class ColorUtility
@@ -123,7 +122,6 @@ namespace UnityEngine.Events
     {
         [NonSerialized] private List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => (listeners ??= new List<UnityAction>()).Add(call);
-        public void RemoveListener(UnityAction call) => listeners?.Remove(call);
         public void RemoveAllListeners() => listeners?.Clear();
         public void Invoke() { foreach (var l in (listeners ?? new List<UnityAction>()).ToArray()) l(); }
     }
@@ -148,7 +146,6 @@ namespace UnityEngine.UI
         public enum Type { Simple, Sliced, Tiled, Filled }
         public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
         public enum Origin360 { Bottom, Right, Top, Left }
-        public enum OriginHorizontal { Left, Right }
 
         public Sprite sprite;
         public Type type;
@@ -164,15 +161,13 @@ namespace UnityEngine.UI
     public class LayoutElement : Behaviour
     {
         public bool ignoreLayout;
-        public float preferredWidth = -1f, preferredHeight = -1f;
     }
 
     [Serializable]
     public struct ColorBlock
     {
-        public Color normalColor, highlightedColor, pressedColor, disabledColor;
+        public Color normalColor, highlightedColor;
         public float colorMultiplier;
-        public float fadeDuration;
     }
 
     public class Selectable : Behaviour
@@ -180,7 +175,6 @@ namespace UnityEngine.UI
         public ColorBlock colors = new ColorBlock { normalColor = Color.white, highlightedColor = Color.white, colorMultiplier = 1f };
         public bool interactable = true;
         public Graphic targetGraphic;
-        public bool IsInteractable() => interactable && enabled;
     }
 
     public class Button : Selectable
@@ -194,8 +188,6 @@ namespace TMPro
 {
     using UnityEngine;
     public enum TextAlignmentOptions { Left = 513, Center = 514, Right = 516, TopLeft = 257, Top = 258, BottomLeft = 1025, Bottom = 1026, Midline = 4610 }
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
-    public enum TextOverflowModes { Overflow, Ellipsis, Truncate }
 
     public abstract class TMP_Text : UnityEngine.UI.MaskableGraphic
     {
@@ -207,8 +199,6 @@ namespace TMPro
         public bool enableWordWrapping = true;
         public bool richText = true;
         public TextAlignmentOptions alignment = TextAlignmentOptions.TopLeft;
-        public FontStyles fontStyle;
-        public TextOverflowModes overflowMode;
         public void SetText(string value) => text = value;
     }
 

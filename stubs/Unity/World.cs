@@ -15,7 +15,6 @@ namespace UnityEngine
         private static readonly Dictionary<Component, State> states = new Dictionary<Component, State>();
         private static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         private static readonly List<(Object obj, float at)> destroyQueue = new List<(Object, float)>();
-        private static readonly List<(MonoBehaviour owner, IEnumerator routine, float wakeAt)> routines = new List<(MonoBehaviour, IEnumerator, float)>();
         private static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
         private static float fixedAccumulator;
         private static int buildingPrefabs;
@@ -36,7 +35,6 @@ namespace UnityEngine
         }
 
         internal static bool BuildingPrefabs => buildingPrefabs > 0;
-        internal static IEnumerable<MonoBehaviour> Behaviours => behaviours;
 
         /// <summary>While the returned scope is open, new GameObjects are prefabs: outside the world, sent no messages.</summary>
         public static IDisposable PrefabScope() { buildingPrefabs++; return new Scope(); }
@@ -62,7 +60,6 @@ namespace UnityEngine
             StartPending();
             BeforeUpdate?.Invoke();
             Send("Update");
-            RunRoutines();
             Send("LateUpdate");
             FlushDestroyed();
         }
@@ -104,8 +101,7 @@ namespace UnityEngine
             if (m == null) return;
             try
             {
-                var result = m.Invoke(c, null);
-                if (message == "Start" && result is IEnumerator routine && c is MonoBehaviour mb) StartCoroutine(mb, routine);
+                m.Invoke(c, null);
             }
             catch (TargetInvocationException e)
             {
@@ -214,37 +210,6 @@ namespace UnityEngine
                 if (c is MonoBehaviour mb) behaviours.Remove(mb);
             }
             c.destroyed = true;
-        }
-
-        internal static void StartCoroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            routines.Add((owner, routine, Time.time));
-        }
-
-        internal static void Invoke(MonoBehaviour owner, string method, float delay)
-        {
-            routines.Add((owner, Delayed(owner, method, delay), Time.time));
-        }
-
-        private static IEnumerator Delayed(MonoBehaviour owner, string method, float delay)
-        {
-            yield return new WaitForSeconds(delay);
-            Call(owner, method);
-        }
-
-        private static void RunRoutines()
-        {
-            foreach (var r in routines.ToArray())
-            {
-                if (r.wakeAt > Time.time + 1e-6f) continue;
-                routines.Remove(r);
-                if (!r.owner) continue;
-                if (r.routine.MoveNext())
-                {
-                    float wait = r.routine.Current is WaitForSeconds w ? w.seconds : 0f;
-                    routines.Add((r.owner, r.routine, Time.time + wait));
-                }
-            }
         }
 
         /// <summary>Every live GameObject in the world that holds a component of this type.</summary>
