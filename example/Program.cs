@@ -75,6 +75,7 @@ internal static class Program
             case "device":
                 Game.localUser.eventSystem.currentInputSource = words[1] == "gamepad"
                     ? MPEventSystem.InputSource.Gamepad : MPEventSystem.InputSource.MouseAndKeyboard;
+                World.Frame(FrameStep);
                 break;
             case "aim":
                 var controller = Game.playerMaster ? Game.playerMaster.GetComponent<PlayerCharacterMasterController>() : null;
@@ -85,6 +86,7 @@ internal static class Program
                 break;
             case "language":
                 Language.currentLanguageName = words[1].ToLowerInvariant();
+                World.Frame(FrameStep);
                 break;
             case "screen":
                 Console.Write(Game.ScreenDump());

@@ -106,9 +106,11 @@ namespace R2API.Networking.Interfaces
             var writer = new NetworkWriter();
             message.Serialize(writer);
             byte[] bytes = writer.ToArray();
+            bool local = destination == NetworkDestination.Server && NetworkServer.active;
+            if (!local && destination != NetworkDestination.Server && !NetworkServer.remotePeer) return;
             World.Log("[Net] " + message.GetType().Name + " to " + destination + " (" + bytes.Length + " bytes)");
-            if (destination == NetworkDestination.Server && NetworkServer.active) Wire.Receive(message.GetType(), bytes);
-            else if (destination == NetworkDestination.Server || NetworkServer.remotePeer) Wire.Outbox.Add((destination, message.GetType(), bytes));
+            if (local) Wire.Receive(message.GetType(), bytes);
+            else Wire.Outbox.Add((destination, message.GetType(), bytes));
         }
     }
 }
