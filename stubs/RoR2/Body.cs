@@ -400,11 +400,8 @@ namespace RoR2
             float dt = Time.fixedDeltaTime;
             if (!isGrounded) velocity += Vector3.down * Gravity * dt;
             else if (velocity.y < 0f) velocity = new Vector3(velocity.x, 0f, velocity.z);
-            if (!isGrounded || velocity.y > 0f)
-            {
-                // Horizontal drift fades on the ground only.
-            }
-            else velocity = new Vector3(velocity.x * 0.8f, velocity.y, velocity.z * 0.8f);
+            // Horizontal drift fades on the ground only.
+            if (isGrounded && velocity.y <= 0f) velocity = new Vector3(velocity.x * 0.8f, velocity.y, velocity.z * 0.8f);
             Move(velocity * dt + rootMotion);
             rootMotion = Vector3.zero;
         }

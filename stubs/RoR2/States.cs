@@ -25,7 +25,6 @@ namespace EntityStates
 
     public static class EntityStateCatalog
     {
-        internal static readonly HashSet<Type> Registered = new HashSet<Type>();
         public static EntityState InstantiateState(SerializableEntityStateType type)
             => type.stateType != null ? (EntityState)Activator.CreateInstance(type.stateType) : null;
     }

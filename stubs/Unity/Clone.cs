@@ -149,8 +149,7 @@ namespace UnityEngine
             if (vt.IsValueType)
             {
                 // A boxed copy keeps every field; references inside are remapped.
-                var boxed = System.Runtime.CompilerServices.RuntimeHelpers.GetObjectValue(value);
-                boxed = vt.GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(value, null);
+                var boxed = vt.GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(value, null);
                 CopyFields(value, boxed, map);
                 copy = boxed;
                 return true;

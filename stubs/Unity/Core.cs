@@ -12,8 +12,6 @@ namespace UnityEngine
     public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, DontUnloadUnusedAsset = 32, HideAndDontSave = 61 }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class RequireComponent : Attribute { public RequireComponent(Type t) { } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
 
     public class Object
     {
@@ -108,7 +106,6 @@ namespace UnityEngine
                 if (inWorld) { World.Forget(old); World.Wake(rect); }
                 return rect;
             }
-            foreach (var required in type.GetCustomAttributes<RequireComponent>(true)) { }
             var component = (Component)Activator.CreateInstance(type, true);
             AttachNew(component);
             if (inWorld && activeInHierarchy) World.Wake(component);

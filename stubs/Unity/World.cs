@@ -10,7 +10,7 @@ namespace UnityEngine
 {
     public static class World
     {
-        private sealed class State { public bool awoken, enabled, started; }
+        private sealed class State { public bool enabled, started; }
 
         private static readonly Dictionary<Component, State> states = new Dictionary<Component, State>();
         private static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
@@ -113,7 +113,7 @@ namespace UnityEngine
         internal static void Wake(Component c)
         {
             if (states.ContainsKey(c)) return;
-            var s = new State { awoken = true };
+            var s = new State();
             states[c] = s;
             if (c is MonoBehaviour mb) behaviours.Add(mb);
             Call(c, "Awake");
