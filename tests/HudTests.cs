@@ -83,6 +83,10 @@ namespace ElementalWeave.Tests
             Host.Spawn(Host.WeaveKit);
             Aim(new Vector3(0f, 0f, 30f));
             Host.Run(0.1f);
+            var corners = new Vector3[4];
+            ((RectTransform)Hud("SkillBar/Skill1")).GetWorldCorners(corners);
+            var above = corners[1] + new Vector3(0f, 10f, 0f);
+            Assert.Equal(above, Hud("ElementalWeaveHud").position);
             var spells = Hud("ElementalWeaveHud/Spells");
             Assert.Equal(Enumerable.Range(1, 10).Select(i => "Spell" + i), spells.Cast<Transform>().Select(t => t.name));
             Assert.Equal("texMageBodyIceBombIcon", spells.Find("Spell1/Icon").GetComponent<Image>().sprite.name);
@@ -90,6 +94,7 @@ namespace ElementalWeave.Tests
 
             Gather(Element.Fire, Element.Ice, Element.Fire);
             Host.Run(0.5f);
+            Assert.Equal(above, Hud("ElementalWeaveHud").position);
             Assert.Equal("<color=#FFE9A0>Fire Imps</color>", Text("ElementalWeaveHud/SpellName"));
             var imps = spells.Find("Spell7");
             Assert.Equal("Spell7", spells.GetChild(9).name);

@@ -218,13 +218,16 @@ namespace UnityEngine
     {
         internal readonly List<Transform> children = new List<Transform>();
         private Transform parentTransform;
-        public Vector3 localPosition = Vector3.zero;
+        internal Vector3 local = Vector3.zero;
+        public Vector3 localPosition { get => local; set { local = value; Moved(); } }
+        /// <summary>A RectTransform carries a move into its anchoredPosition, as in Unity.</summary>
+        internal virtual void Moved() { }
         public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
 
         internal void CopyFrom(Transform other)
         {
-            localPosition = other.localPosition;
+            local = other.local;
             localRotation = other.localRotation;
             localScale = other.localScale;
             parentTransform = other.parentTransform;

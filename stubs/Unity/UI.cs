@@ -53,10 +53,24 @@ namespace UnityEngine
         /// <summary>Places the pivot: the anchors' point in the parent, moved by anchoredPosition.</summary>
         internal void Relayout()
         {
-            Rect p = ParentRect;
-            float ax = p.x + p.width * Mathf.Lerp(min.x, max.x, pivotValue.x);
-            float ay = p.y + p.height * Mathf.Lerp(min.y, max.y, pivotValue.y);
-            localPosition = new Vector3(ax + anchored.x, ay + anchored.y, localPosition.z);
+            Vector2 a = AnchorPoint;
+            local = new Vector3(a.x + anchored.x, a.y + anchored.y, local.z);
+            foreach (var child in children) if (child is RectTransform r) r.Relayout();
+        }
+
+        private Vector2 AnchorPoint
+        {
+            get
+            {
+                Rect p = ParentRect;
+                return new Vector2(p.x + p.width * Mathf.Lerp(min.x, max.x, pivotValue.x), p.y + p.height * Mathf.Lerp(min.y, max.y, pivotValue.y));
+            }
+        }
+
+        /// <summary>Setting position or localPosition moves anchoredPosition with it.</summary>
+        internal override void Moved()
+        {
+            anchored = (Vector2)local - AnchorPoint;
             foreach (var child in children) if (child is RectTransform r) r.Relayout();
         }
 
