@@ -86,6 +86,7 @@ internal static class Program
                 break;
             case "language":
                 Language.currentLanguageName = words[1].ToLowerInvariant();
+                if (Game.loadoutScreen) Game.loadoutScreen.GetComponentInChildren<RoR2.UI.LoadoutPanelController>().Rebuild();
                 World.Frame(FrameStep);
                 break;
             case "screen":

@@ -31,7 +31,7 @@ namespace ElementalWeave.Tests
             Game.localUser.userProfile = new UserProfile();
             Game.OpenLoadout();
             string screen = Game.ScreenDump();
-            Assert.Matches("Row4\\s+Title \"Passive\"\\s+ButtonContainer\\s+Button0 \\[image texMagePassiveIcon\\] <button chosen>\\s+Name \"Environment Suit\"\\s+Button1 .*\\s+Name \"Teleport\"", screen);
+            Assert.Matches("Row4\\s+Title \"Passive\"\\s+ButtonContainer\\s+Button0 \\[image texMagePassiveIcon\\] <button chosen> tooltip \"Environment Suit\" / \"Holding the Jump key.*\\s+Name \"Environment Suit\"\\s+Button1 .*\\s+Name \"Teleport\"", screen);
             var body = Host.Spawn(TeleportButton);
             var passive = body.GetComponent<TeleportPassive>();
             Assert.True(passive);

@@ -214,6 +214,16 @@ namespace RoR2
                     case CanvasGroup group when group.alpha < 1f:
                         parts.Add("(alpha " + group.alpha.ToString("0.##") + ")");
                         break;
+                    case TooltipProvider tooltip:
+                        parts.Add("tooltip \"" + tooltip.overrideTitleText + "\" / \"" + (tooltip.overrideBodyText ?? "").Replace("\n", "\\n") + "\"");
+                        break;
+                    case SkillIcon _:
+                    case Canvas nested when nested.transform.parent:
+                        var corners = new Vector3[4];
+                        ((RectTransform)t).GetWorldCorners(corners);
+                        parts.Add("rect (" + corners[0].x.ToString("0.#") + ", " + corners[0].y.ToString("0.#") + ")-("
+                                  + corners[2].x.ToString("0.#") + ", " + corners[2].y.ToString("0.#") + ")");
+                        break;
                     case HGButton button:
                         var panel = button.GetComponentInParent<LoadoutPanelController>();
                         parts.Add("<button" + (panel && panel.IsChosen(button) ? " chosen" : "") + (button.interactable ? "" : " disabled") + ">");

@@ -159,7 +159,9 @@ namespace RoR2.UI
             var button = rect.gameObject.AddComponent<HGButton>();
             button.targetGraphic = image;
             button.hoverToken = def ? def.skillNameToken : "";
-            rect.gameObject.AddComponent<TooltipProvider>().overrideTitleText = def ? Language.GetString(def.skillNameToken) : "";
+            var tooltip = rect.gameObject.AddComponent<TooltipProvider>();
+            tooltip.overrideTitleText = def ? Language.GetString(def.skillNameToken) : "";
+            tooltip.overrideBodyText = def ? Language.GetString(def.skillDescriptionToken) : "";
             rect.gameObject.AddComponent<ViewableTag>();
             var label = NewRect("Name", rect).gameObject.AddComponent<HGTextMeshProUGUI>();
             label.text = def ? Language.GetString(def.skillNameToken) : "";
