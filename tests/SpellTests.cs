@@ -71,6 +71,7 @@ namespace ElementalWeave.Tests
         public void FireImpsSpawnBoostedOnTheCastersTeamAndTheNextCastReplacesThem()
         {
             Host.Spawn(Host.WeaveKit);
+            Game.playerMaster.inventory.GiveItemPermanent(RoR2Content.Items.BoostHp, 10);
             Aim(new Vector3(0f, 1f, 30f));
             Cast(Element.Fire, Element.Fire, Element.Ice);
             Host.Run(0.1f);
@@ -80,9 +81,9 @@ namespace ElementalWeave.Tests
             {
                 var body = imp.GetBody();
                 Assert.Equal(TeamIndex.Player, body.teamComponent.teamIndex);
-                Assert.Equal(8, imp.inventory.GetItemCount(RoR2Content.Items.BoostHp));
+                Assert.Equal(11, imp.inventory.GetItemCount(RoR2Content.Items.BoostHp));
                 Assert.Equal(7, imp.inventory.GetItemCount(RoR2Content.Items.BoostDamage));
-                Assert.Equal(36f, body.maxHealth, 3);
+                Assert.Equal(73.5f, body.maxHealth, 3);
                 Assert.True(body.transform.position.z > 0.5f);
             }
             Assert.True(imps[0].GetBody().transform.position.x * imps[1].GetBody().transform.position.x < 0f);

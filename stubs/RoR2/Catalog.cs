@@ -44,7 +44,7 @@ namespace RoR2
             c["RoR2/Base/LemurianBruiser/LemurianBigFireball.prefab"] = () => Projectile("LemurianBigFireball", 50f, null, null, "Play_lemurianBruiser_m1_fly_loop");
             c["RoR2/Base/Brother/BrotherSunderWave.prefab"] = () => Projectile("BrotherSunderWave", 40f, null);
             c["RoR2/Base/Captain/CaptainAirstrikeProjectile1.prefab"] = () => Airstrike();
-            c["RoR2/Base/Wisp/WispMaster.prefab"] = () => Master("WispMaster", Character("WispBody", 20f, 3.5f, HullClassification.Human, false, false));
+            c["RoR2/Base/Wisp/WispMaster.prefab"] = () => Master("WispMaster", Character("WispBody", 35f, 3.5f, HullClassification.Human, false, false));
             c["RoR2/Base/Lemurian/LemurianBody.prefab"] = () => Character("LemurianBody", 80f, 11f, HullClassification.Human, true, false);
             c["RoR2/Base/Golem/GolemBody.prefab"] = () => Character("GolemBody", 480f, 20f, HullClassification.Golem, true, false);
             c["RoR2/Base/Titan/TitanBody.prefab"] = () => Character("TitanBody", 2100f, 40f, HullClassification.BeetleQueen, true, true);
