@@ -18,11 +18,11 @@ internal static class Program
     {
         World.OnLog += Console.WriteLine;
         if (args.Contains("--options-menu"))
-            Chainloader.PluginInfos["com.rune580.riskofoptions"] = new PluginInfo(new BepInPlugin("com.rune580.riskofoptions", "RiskOfOptions", "2.8.0"));
+            Chainloader.PluginInfos["com.rune580.riskofoptions"] = new PluginInfo();
         Game.Boot();
 
         // The loader: the plug-in's component on a manager object, so Awake runs now and Update every frame.
-        Chainloader.PluginInfos[WeavePlugin.Guid] = new PluginInfo(new BepInPlugin(WeavePlugin.Guid, WeavePlugin.Name, WeavePlugin.Version));
+        Chainloader.PluginInfos[WeavePlugin.Guid] = new PluginInfo();
         new GameObject("BepInEx_Manager").AddComponent<WeavePlugin>();
         foreach (var option in RiskOfOptions.ModSettingsManager.Options)
             Console.WriteLine("[Options] " + option.Kind + " " + option.Entry.Definition.Section + " / " + option.Entry.Definition.Key);

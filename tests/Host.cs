@@ -27,9 +27,9 @@ namespace ElementalWeave.Tests
             Dir = Path.Combine(Path.GetTempPath(), "ew-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Dir);
             Directory.SetCurrentDirectory(Dir);
-            Chainloader.PluginInfos["com.rune580.riskofoptions"] = new PluginInfo(new BepInPlugin("com.rune580.riskofoptions", "RiskOfOptions", "2.8.0"));
+            Chainloader.PluginInfos["com.rune580.riskofoptions"] = new PluginInfo();
             Game.Boot();
-            Chainloader.PluginInfos[WeavePlugin.Guid] = new PluginInfo(new BepInPlugin(WeavePlugin.Guid, WeavePlugin.Name, WeavePlugin.Version));
+            Chainloader.PluginInfos[WeavePlugin.Guid] = new PluginInfo();
             new GameObject("BepInEx_Manager").AddComponent<WeavePlugin>();
             World.Frame(Frame);
         }

@@ -48,9 +48,6 @@ namespace ElementalWeave.Compat
                     case ConfigEntryBase entry when entry.SettingType.IsEnum:
                         ModSettingsManager.AddOption(new ChoiceOption(entry));
                         break;
-                    default:
-                        WeavePlugin.Log.LogWarning("Risk Of Options: no control for " + pair.Key + " (" + pair.Value.SettingType.Name + ").");
-                        break;
                 }
             }
         }

@@ -11,13 +11,5 @@ namespace BepInEx.Bootstrap
 
 namespace BepInEx
 {
-    public class PluginInfo
-    {
-        public PluginInfo(BepInPlugin metadata)
-        {
-            Metadata = metadata;
-        }
-
-        public BepInPlugin Metadata { get; }
-    }
+    public class PluginInfo { }
 }

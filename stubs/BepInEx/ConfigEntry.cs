@@ -49,7 +49,7 @@ namespace BepInEx.Configuration
         public Type SettingType { get; }
         public object DefaultValue { get; }
 
-        /// <summary>Setting goes through the typed Value, so it saves and raises SettingChanged.</summary>
+        /// <summary>Setting goes through the typed Value, so it saves.</summary>
         public abstract object BoxedValue { get; set; }
 
         internal string GetSerializedValue() => ConfigValues.Serialize(BoxedValue, SettingType);
@@ -78,9 +78,7 @@ namespace BepInEx.Configuration
             value = defaultValue;
         }
 
-        public event EventHandler SettingChanged;
-
-        /// <summary>A new value is written to the file at once, then SettingChanged is raised.</summary>
+        /// <summary>A new value is written to the file at once.</summary>
         public T Value
         {
             get => value;
@@ -92,7 +90,6 @@ namespace BepInEx.Configuration
                 }
                 this.value = value;
                 ConfigFile.Save();
-                SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
 

@@ -43,13 +43,10 @@ namespace BepInEx.Configuration
             {
                 throw new ArgumentException("Type " + typeof(T).Name + " is not supported by the config system.");
             }
-            Check(section, "Section", "]\n\r");
-            Check(key, "Key", "=\n\r");
             var definition = new ConfigDefinition(section.Trim(), key.Trim());
             if (byDefinition.TryGetValue(definition, out var bound))
             {
-                return bound as ConfigEntry<T>
-                    ?? throw new ArgumentException("The setting " + definition + " is already bound as " + bound.SettingType.Name + ".");
+                return (ConfigEntry<T>)bound;
             }
             var entry = new ConfigEntry<T>(this, definition, defaultValue, new ConfigDescription(description));
             if (orphans.TryGetValue(definition, out string stored))
@@ -144,14 +141,6 @@ namespace BepInEx.Configuration
                 orphans[new ConfigDefinition(section, line.Substring(0, equals).Trim())] = line.Substring(equals + 1).Trim();
             }
         }
-
-        private static void Check(string name, string what, string forbidden)
-        {
-            if (string.IsNullOrWhiteSpace(name) || name.IndexOfAny(forbidden.ToCharArray()) >= 0)
-            {
-                throw new ArgumentException(what + " '" + name + "' is empty or contains one of the characters the file format reserves.");
-            }
-        }
     }
 
     /// <summary>The text form of each setting type BepInEx's file format supports here.</summary>
@@ -159,7 +148,7 @@ namespace BepInEx.Configuration
     {
         internal static bool Supports(Type type)
         {
-            return type == typeof(bool) || type == typeof(int) || type == typeof(float) || type == typeof(double)
+            return type == typeof(bool) || type == typeof(int) || type == typeof(float)
                 || type == typeof(string) || type.IsEnum || type == typeof(KeyboardShortcut);
         }
 
@@ -170,7 +159,6 @@ namespace BepInEx.Configuration
                 case null: return "";
                 case bool b: return b ? "true" : "false";
                 case float f: return f.ToString("R", CultureInfo.InvariantCulture);
-                case double d: return d.ToString("R", CultureInfo.InvariantCulture);
                 case int i: return i.ToString(CultureInfo.InvariantCulture);
                 case KeyboardShortcut k: return k.Serialize();
                 default: return Convert.ToString(value, CultureInfo.InvariantCulture);
@@ -196,10 +184,6 @@ namespace BepInEx.Configuration
             else if (type == typeof(float) && float.TryParse(text, number, CultureInfo.InvariantCulture, out float f))
             {
                 value = f;
-            }
-            else if (type == typeof(double) && double.TryParse(text, number, CultureInfo.InvariantCulture, out double d))
-            {
-                value = d;
             }
             else if (type == typeof(KeyboardShortcut) && KeyboardShortcut.TryDeserialize(text, out var shortcut))
             {

@@ -1,5 +1,4 @@
 // Stand-in for Risk Of Options' ModSettingsManager: keeps the options mods add to the settings menu, in order.
-using System;
 using System.Collections.Generic;
 using RiskOfOptions.Options;
 
@@ -10,9 +9,6 @@ namespace RiskOfOptions
         /// <summary>Stand-in: every option added so far, in the order added (the example prints them).</summary>
         public static readonly List<BaseOption> Options = new List<BaseOption>();
 
-        public static void AddOption(BaseOption option)
-        {
-            Options.Add(option ?? throw new ArgumentNullException(nameof(option)));
-        }
+        public static void AddOption(BaseOption option) => Options.Add(option);
     }
 }

@@ -1,5 +1,4 @@
 // Stand-in for Risk Of Options' option types: each menu control edits one config entry.
-using System;
 using BepInEx.Configuration;
 
 namespace RiskOfOptions.Options
@@ -8,7 +7,7 @@ namespace RiskOfOptions.Options
     {
         private protected BaseOption(ConfigEntryBase configEntry)
         {
-            Entry = configEntry ?? throw new ArgumentNullException(nameof(configEntry));
+            Entry = configEntry;
         }
 
         /// <summary>Stand-in: the entry the control edits (Entry.Definition gives section and key).</summary>
@@ -40,14 +39,8 @@ namespace RiskOfOptions.Options
 
     public class ChoiceOption : BaseOption
     {
-        /// <summary>The choices are the enum's names, so the entry must hold an enum.</summary>
-        public ChoiceOption(ConfigEntryBase configEntry) : base(configEntry)
-        {
-            if (!configEntry.SettingType.IsEnum)
-            {
-                throw new ArgumentException("ChoiceOption needs an enum entry, not " + configEntry.SettingType.Name + ".");
-            }
-        }
+        /// <summary>The choices are the enum's names.</summary>
+        public ChoiceOption(ConfigEntryBase configEntry) : base(configEntry) { }
     }
 
     public class KeyBindOption : BaseOption

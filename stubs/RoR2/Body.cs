@@ -90,7 +90,7 @@ namespace RoR2
         public float baseMaxHealth = 100f, levelMaxHealth = 30f;
         public float baseDamage = 12f, levelDamage = 2.4f;
         public float baseAttackSpeed = 1f, levelAttackSpeed;
-        public float baseMoveSpeed = 7f, levelMoveSpeed;
+        public float baseMoveSpeed = 7f;
         public float baseAcceleration = 80f;
         public float baseCrit = 1f;
         public float baseJumpPower = 15f;
@@ -112,7 +112,6 @@ namespace RoR2
         public float jumpPower { get; private set; }
         public int maxJumpCount { get; private set; }
         public bool isSprinting;
-        public float aimTimer { get; private set; }
 
         public CharacterMaster master;
         public HurtBox mainHurtBox;
@@ -172,7 +171,7 @@ namespace RoR2
             maxHealth = (baseMaxHealth + levelMaxHealth * levels) * (1f + 0.1f * Items(RoR2Content.Items.BoostHp));
             damage = (baseDamage + levelDamage * levels) * (1f + 0.1f * Items(RoR2Content.Items.BoostDamage));
             attackSpeed = baseAttackSpeed + levelAttackSpeed * levels;
-            moveSpeed = (baseMoveSpeed + levelMoveSpeed * levels) * (HasBuff(RoR2Content.Buffs.CloakSpeed) ? 1.4f : 1f);
+            moveSpeed = baseMoveSpeed * (HasBuff(RoR2Content.Buffs.CloakSpeed) ? 1.4f : 1f);
             acceleration = baseAcceleration;
             crit = baseCrit;
             jumpPower = baseJumpPower;
@@ -201,7 +200,6 @@ namespace RoR2
 
         private void FixedUpdate()
         {
-            if (aimTimer > 0f) aimTimer = Mathf.Max(0f, aimTimer - Time.fixedDeltaTime);
             var expired = timedBuffs.Where(b => b.until <= Time.fixedTime + 1e-4f).ToList();
             if (expired.Count == 0) return;
             timedBuffs.RemoveAll(b => b.until <= Time.fixedTime + 1e-4f);
@@ -210,7 +208,7 @@ namespace RoR2
         }
 
         public bool RollCrit() => Util.CheckRoll(crit);
-        public void SetAimTimer(float duration) { aimTimer = duration; }
+        public void SetAimTimer(float duration) { }
         public void OnSkillActivated(GenericSkill skill) { isSprinting = false; }
     }
 
@@ -318,8 +316,6 @@ namespace RoR2
     public class HurtBox : MonoBehaviour
     {
         public HealthComponent healthComponent;
-        public HurtBoxGroup hurtBoxGroup;
-        public bool isBullseye = true;
         public Collider collider => GetComponent<Collider>();
         public TeamIndex teamIndex => healthComponent && healthComponent.GetComponent<TeamComponent>() ? healthComponent.GetComponent<TeamComponent>().teamIndex : TeamIndex.None;
     }
@@ -345,7 +341,6 @@ namespace RoR2
         public ButtonState skill1, skill2, skill3, skill4, jump, sprint;
         public Vector3 aimOrigin;
         public Vector3 aimDirection = Vector3.forward;
-        public Vector3 moveVector;
 
         public Ray GetAimRay() => new Ray(aimOrigin, aimDirection);
     }
@@ -443,7 +438,6 @@ namespace RoR2
     public class CharacterDirection : MonoBehaviour
     {
         public Vector3 forward = Vector3.forward;
-        public Vector3 moveVector;
     }
 
     public class SetStateOnHurt : MonoBehaviour

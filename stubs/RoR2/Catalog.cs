@@ -280,7 +280,6 @@ namespace RoR2
                 boxCollider.height = capsule.height;
                 var box = boxObject.AddComponent<HurtBox>();
                 box.healthComponent = hc;
-                box.hurtBoxGroup = group;
                 group.hurtBoxes = new[] { box };
                 group.mainHurtBox = box;
                 body.mainHurtBox = box;

@@ -90,10 +90,7 @@ namespace RoR2
     {
         public enum FalloffModel { None, Linear, SweetSpot }
 
-        public struct Result
-        {
-            public int hitCount;
-        }
+        public struct Result { }
 
         public GameObject attacker;
         public GameObject inflictor;
@@ -139,7 +136,7 @@ namespace RoR2
                 if (attacker) GlobalEventManager.instance.OnHitEnemy(info, pair.Key.gameObject);
                 GlobalEventManager.instance.OnHitAll(info, pair.Key.gameObject);
             }
-            return new Result { hitCount = hit.Count };
+            return new Result();
         }
     }
 
@@ -164,7 +161,7 @@ namespace RoR2
             candidates = new List<(HurtBox, float, float)>();
             foreach (var box in World.All<HurtBox>())
             {
-                if (!box.isBullseye || !box.gameObject.activeInHierarchy || !box.healthComponent) continue;
+                if (!box.gameObject.activeInHierarchy || !box.healthComponent) continue;
                 if (!teamMaskFilter.HasTeam(box.teamIndex)) continue;
                 Vector3 to = box.transform.position - searchOrigin;
                 float distance = to.magnitude;

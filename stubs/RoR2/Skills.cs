@@ -111,7 +111,6 @@ namespace RoR2
         public SkillFamily skillFamily => _skillFamily;
         public bool hideInLoadoutSelect => hideInCharacterSelect;
         public SkillDef skillDef { get; private set; }
-        public SkillDef baseSkill { get; private set; }
         public BaseSkillInstanceData skillInstanceData { get; private set; }
         public CharacterBody characterBody { get; private set; }
         public EntityStateMachine stateMachine { get; private set; }
@@ -156,7 +155,7 @@ namespace RoR2
         public void SetBaseSkill(SkillDef def)
         {
             if (skillDef) skillDef.OnUnassigned(this);
-            baseSkill = skillDef = def;
+            skillDef = def;
             if (!def) return;
             if (!characterBody) characterBody = GetComponent<CharacterBody>();
             stateMachine = EntityStateMachine.FindByCustomName(gameObject, def.activationStateMachineName);

@@ -167,8 +167,6 @@ namespace EntityStates
 
         public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Any;
     }
-
-    public class AimThrowableBase : BaseState { }
 }
 
 namespace EntityStates.Mage

@@ -16,9 +16,7 @@ namespace UnityEngine
         public static AssetBundle LoadFromMemory(byte[] binary)
         {
             if (binary == null) return null;
-            string text;
-            try { text = new UTF8Encoding(false, true).GetString(binary); }
-            catch (DecoderFallbackException) { return null; }
+            string text = Encoding.UTF8.GetString(binary);
             var bundle = new AssetBundle { name = "bundle" };
             foreach (var line in text.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")))
                 bundle.names.Add(line);

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's keyboard and mouse: one key state that the example and tests press and
-// release; GetKey/GetKeyDown/GetKeyUp read it per frame.
+// release; GetKey/GetKeyDown read it per frame.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -20,7 +20,6 @@ namespace UnityEngine
     {
         private static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
         private static readonly Dictionary<KeyCode, int> pressedAt = new Dictionary<KeyCode, int>();
-        private static readonly Dictionary<KeyCode, int> releasedAt = new Dictionary<KeyCode, int>();
 
         public static Vector3 mousePosition { get; set; }
 
@@ -30,15 +29,11 @@ namespace UnityEngine
             if (held.Add(key)) pressedAt[key] = Time.frameCount + 1;
         }
 
-        /// <summary>Stand-in: releases a key; it reads as released on the next frame.</summary>
-        public static void Release(KeyCode key)
-        {
-            if (held.Remove(key)) releasedAt[key] = Time.frameCount + 1;
-        }
+        /// <summary>Stand-in: releases a key.</summary>
+        public static void Release(KeyCode key) => held.Remove(key);
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => pressedAt.TryGetValue(key, out int f) && f == Time.frameCount;
-        public static bool GetKeyUp(KeyCode key) => releasedAt.TryGetValue(key, out int f) && f == Time.frameCount && !held.Contains(key);
         public static IEnumerable<KeyCode> Held => held;
     }
 }

@@ -50,10 +50,6 @@ namespace UnityEngine.Networking
         public void Write(byte value) => writer.Write(value);
         public void Write(sbyte value) => writer.Write(value);
         public void Write(bool value) => writer.Write(value);
-        public void Write(int value) => writer.Write(value);
-        public void Write(uint value) => writer.Write(value);
-        public void Write(float value) => writer.Write(value);
-        public void Write(string value) => writer.Write(value ?? "");
         public void Write(Vector3 value) { writer.Write(value.x); writer.Write(value.y); writer.Write(value.z); }
         public void Write(GameObject value) => writer.Write(NetworkServer.IdOf(value));
     }
@@ -65,14 +61,9 @@ namespace UnityEngine.Networking
         public byte ReadByte() => reader.ReadByte();
         public sbyte ReadSByte() => reader.ReadSByte();
         public bool ReadBoolean() => reader.ReadBoolean();
-        public int ReadInt32() => reader.ReadInt32();
         public uint ReadUInt32() => reader.ReadUInt32();
         public float ReadSingle() => reader.ReadSingle();
-        public string ReadString() => reader.ReadString();
         public Vector3 ReadVector3() => new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
         public GameObject ReadGameObject() => NetworkServer.FindLocalObject(reader.ReadUInt32());
     }
-
-    public class NetworkBehaviour : MonoBehaviour { }
-    public class NetworkIdentity : MonoBehaviour { }
 }

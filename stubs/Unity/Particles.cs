@@ -37,23 +37,21 @@ namespace UnityEngine
 
         public Settings settings = new Settings();
         private readonly List<Particle> alive = new List<Particle>();
-        public bool isPlaying { get; private set; }
 
         public MainModule main => new MainModule(settings);
         public EmissionModule emission => new EmissionModule(settings);
         public ShapeModule shape => new ShapeModule(settings);
 
-        public void Play(bool withChildren) { isPlaying = true; }
+        public void Play(bool withChildren) { }
         public void Stop(bool withChildren, ParticleSystemStopBehavior behavior)
         {
-            isPlaying = false;
             if (behavior == ParticleSystemStopBehavior.StopEmittingAndClear) alive.Clear();
         }
 
         public void Emit(EmitParams p, int count)
         {
             for (int i = 0; i < count && alive.Count < settings.maxParticles; i++)
-                alive.Add(new Particle { position = p.position, startColor = new Color32(255, 255, 255, 255), remainingLifetime = settings.lifetime });
+                alive.Add(new Particle { position = p.position, startColor = new Color32(255, 255, 255, 255)});
         }
 
         public int GetParticles(Particle[] buffer)
@@ -117,7 +115,6 @@ namespace UnityEngine
         {
             public Vector3 position;
             public Color32 startColor;
-            public float remainingLifetime;
         }
     }
 }

@@ -82,7 +82,6 @@ namespace UnityEngine
         public bool HasProperty(string name) => values.ContainsKey(name);
         public Color GetColor(string name) => values.TryGetValue(name, out var v) && v is Color c ? c : Color.clear;
         public void SetColor(string name, Color value) => values[name] = value;
-        public float GetFloat(string name) => values.TryGetValue(name, out var v) && v is float f ? f : 0f;
         public void SetFloat(string name, float value) => values[name] = value;
         public void SetTexture(string name, Texture value) => values[name] = value;
     }
@@ -91,7 +90,6 @@ namespace UnityEngine
     {
         private readonly Dictionary<int, object> values = new Dictionary<int, object>();
         public void SetFloat(int id, float value) => values[id] = value;
-        public float GetFloat(int id) => values.TryGetValue(id, out var v) && v is float f ? f : 0f;
         public void SetColor(int id, Color value) => values[id] = value;
         public void Clear() => values.Clear();
         internal void CopyFrom(MaterialPropertyBlock other) { values.Clear(); foreach (var kv in other.values) values[kv.Key] = kv.Value; }
@@ -111,7 +109,6 @@ namespace UnityEngine
     public class MeshRenderer : Renderer { }
     public class SkinnedMeshRenderer : Renderer { }
     public class ParticleSystemRenderer : Renderer { }
-    public class LineRenderer : Renderer { }
 
     public class Light : Behaviour
     {

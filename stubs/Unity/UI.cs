@@ -170,8 +170,6 @@ namespace UnityEngine.UI
         public bool preserveAspect;
     }
 
-    public class RawImage : MaskableGraphic { public Texture texture; }
-
     public class LayoutElement : Behaviour
     {
         public bool ignoreLayout;

@@ -23,10 +23,6 @@ namespace UnityEngine
         public static readonly List<string> Lines = new List<string>();
         /// <summary>Called with each new log line (the example prints them).</summary>
         public static event Action<string> OnLog;
-        /// <summary>Runs at the start of each fixed step, before the behaviours (physics, projectiles).</summary>
-        public static event Action BeforeFixedStep;
-        /// <summary>Runs at the start of each frame, before Update (the game's input poll).</summary>
-        public static event Action BeforeUpdate;
 
         public static void Log(string line)
         {
@@ -52,13 +48,11 @@ namespace UnityEngine
                 Time.fixedTime += Time.fixedDeltaTime;
                 Time.inFixed = true;
                 StartPending();
-                BeforeFixedStep?.Invoke();
                 Send("FixedUpdate");
                 Time.inFixed = false;
             }
             Time.time += deltaTime;
             StartPending();
-            BeforeUpdate?.Invoke();
             Send("Update");
             Send("LateUpdate");
             FlushDestroyed();
