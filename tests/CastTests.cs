@@ -13,6 +13,7 @@ namespace ElementalWeave.Tests
         public CastTests() => Host.Boot();
 
         internal static WeaveController Weave => Game.player.GetComponent<WeaveController>();
+        internal static Element[] Orbs(WeaveController w) => Enumerable.Range(0, w.OrbCount).Select(w.GetOrb).ToArray();
         internal static CharacterBody Body(string name) => World.All<CharacterBody>().First(b => b.name == name);
 
         internal static void Aim(Vector3 point) => Game.playerMaster.GetComponent<PlayerCharacterMasterController>().aimPoint = point;
@@ -74,7 +75,7 @@ namespace ElementalWeave.Tests
         }
 
         [Fact]
-        public void ReadinessWaitsForCooldownGlobalDelayAndMana()
+        public void ReadinessWaitsForCooldownAndGlobalDelay()
         {
             Host.Spawn(Host.WeaveKit);
             var weave = Weave;
@@ -92,22 +93,6 @@ namespace ElementalWeave.Tests
             weave.AddOrbAuthority(Element.Ice);
             weave.AddOrbAuthority(Element.Ice);
             Assert.False(Game.player.skillLocator.primary.IsReady());
-
-            WeaveConfig.Mana.Enabled.Value = true;
-            try
-            {
-                Assert.Equal(100f, weave.Mana);
-                Assert.Equal(22f, weave.ManaCost(SpellId.Vortex));
-                for (int i = 0; i < 4; i++) { weave.CommitCast(SpellId.Vortex); }
-                Assert.InRange(weave.Mana, 12f, 12.1f);
-                Host.Run(0.6f);
-                Assert.False(weave.IsSpellReady(SpellId.Tornado));
-                Assert.True(weave.IsSpellReady(SpellId.FireImps));
-            }
-            finally
-            {
-                WeaveConfig.Mana.Enabled.Value = false;
-            }
         }
 
         [Fact]

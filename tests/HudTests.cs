@@ -9,6 +9,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 using static ElementalWeave.Tests.CastTests;
+using static ElementalWeave.Tests.TeleportTests;
 
 namespace ElementalWeave.Tests
 {
@@ -52,7 +53,7 @@ namespace ElementalWeave.Tests
         [Fact]
         public void TheTeleportIconSitsUpLeftOfThePrimaryTrackingTheCooldown()
         {
-            Host.Spawn("Row4/ButtonContainer/Button1");
+            Host.Spawn(TeleportButton);
             Host.Run(0.1f);
             var icon = Hud("SkillBar/ElementalWeaveTeleportIcon");
             Assert.True(icon.gameObject.activeInHierarchy);
@@ -60,10 +61,7 @@ namespace ElementalWeave.Tests
             var primary = Hud("SkillBar/Skill1");
             Assert.True(icon.position.x < primary.position.x && icon.position.y > primary.position.y);
             Assert.True(icon.localScale.x < 1f);
-            Aim(new Vector3(0f, 4f, 30f));
-            Host.Tap(KeyCode.Space);
-            Host.Run(0.2f);
-            Host.Tap(KeyCode.Space);
+            Teleport(new Vector3(0f, 4f, 30f));
             Host.Run(0.5f);
             Assert.Equal("10", icon.Find("CooldownText").GetComponent<TMP_Text>().text);
 

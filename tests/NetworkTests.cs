@@ -9,6 +9,7 @@ using UnityEngine;
 using UnityEngine.Networking;
 using Xunit;
 using static ElementalWeave.Tests.CastTests;
+using static ElementalWeave.Tests.TeleportTests;
 
 namespace ElementalWeave.Tests
 {
@@ -32,8 +33,6 @@ namespace ElementalWeave.Tests
             StateWire.Outbox.Clear();
             if (Game.player) Game.player.ownedByOtherMachine = false;
         }
-
-        private static Element[] Orbs(WeaveController w) => Enumerable.Range(0, w.OrbCount).Select(w.GetOrb).ToArray();
 
         /// <summary>This process now plays a client on which the player's body belongs to the host.</summary>
         private static void BecomeClientSeeingTheHostsBody()
@@ -85,13 +84,16 @@ namespace ElementalWeave.Tests
             Assert.Equal(new[] { Element.Fire }, Orbs(weave));
             weave.ApplyRemoteOrbs(One(Element.Lightning), 2);
             Assert.Equal(new[] { Element.Fire }, Orbs(weave));
-            weave.ApplyRemoteOrbs(0, 3);
+            var three = new[] { Element.Fire, Element.Lightning, Element.Ice };
+            weave.ApplyRemoteOrbs(Elements.Pack(three, 3), 3);
+            Assert.Equal(three, Orbs(weave));
+            weave.ApplyRemoteOrbs(0, 4);
             Assert.Empty(Orbs(weave));
 
             Game.player.ownedByOtherMachine = false;
-            weave.ApplyRemoteOrbs(One(Element.Ice), 4);
+            weave.ApplyRemoteOrbs(One(Element.Ice), 5);
             Assert.Empty(Orbs(weave));
-            new OrbStateToClients(Game.player.gameObject, One(Element.Ice), 5).OnReceived();
+            new OrbStateToClients(Game.player.gameObject, One(Element.Ice), 6).OnReceived();
             Assert.Empty(Orbs(weave));
         }
 
@@ -149,7 +151,7 @@ namespace ElementalWeave.Tests
         [Fact]
         public void BoltAndBlinkStatesArriveWithTheirElementAndTravel()
         {
-            Host.Spawn(Host.WeaveKit[0], "Row4/ButtonContainer/Button1");
+            Host.Spawn(Host.WeaveKit[0], TeleportButton);
             Aim(new Vector3(0f, 4f, 30f));
             Host.Tap(KeyCode.Mouse0);
             Host.Tap(KeyCode.Mouse0);
@@ -159,9 +161,7 @@ namespace ElementalWeave.Tests
             Assert.Equal(Element.Lightning, bolt.element);
 
             Host.Run(1f);
-            Host.Tap(KeyCode.Space);
-            Host.Run(0.2f);
-            Host.Tap(KeyCode.Space);
+            Teleport(new Vector3(0f, 4f, 30f));
             for (int i = 0; i < 5 && !(Machine("Body").state is WeaveBlink); i++) World.Frame(Host.Frame);
             var sent = (WeaveBlink)Machine("Body").state;
             var blink = (WeaveBlink)Received<WeaveBlink>("Body");

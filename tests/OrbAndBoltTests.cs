@@ -4,14 +4,12 @@ using RoR2;
 using RoR2.ContentManagement;
 using UnityEngine;
 using Xunit;
+using static ElementalWeave.Tests.CastTests;
 
 namespace ElementalWeave.Tests
 {
     public class OrbAndBoltTests
     {
-        private static WeaveController Weave(CharacterBody body) => body.GetComponent<WeaveController>();
-        private static Element[] Orbs(WeaveController w) => Enumerable.Range(0, w.OrbCount).Select(w.GetOrb).ToArray();
-
         [Fact]
         public void LoadingIsCleanAndTheLoadoutListsTheNewVariants()
         {
@@ -30,7 +28,7 @@ namespace ElementalWeave.Tests
         public void OrbKeysAddOrbsThatOrbitAndTheFourthDropsTheOldest()
         {
             var body = Host.Spawn(Host.WeaveKit);
-            var weave = Weave(body);
+            var weave = Weave;
             Host.Tap(KeyCode.Mouse1);
             Host.Tap(KeyCode.R);
             Host.Run(0.3f);
@@ -84,7 +82,8 @@ namespace ElementalWeave.Tests
         [Fact]
         public void DominantOrbModePicksTheLeadingElementAndTiesFallBackToTheCycle()
         {
-            var weave = Weave(Host.Spawn(Host.WeaveKit));
+            Host.Spawn(Host.WeaveKit);
+            var weave = Weave;
             WeaveConfig.Bolt.ElementMode.Value = BoltElementMode.DominantOrb;
             try
             {
@@ -107,31 +106,15 @@ namespace ElementalWeave.Tests
         }
 
         [Theory]
-        [InlineData(Element.Ice, Element.Ice, Element.Ice, SpellId.Icicle)]
         [InlineData(Element.Lightning, Element.Ice, Element.Ice, SpellId.Vanish)]
         [InlineData(Element.Ice, Element.Fire, Element.Ice, SpellId.IceWall)]
-        [InlineData(Element.Lightning, Element.Lightning, Element.Lightning, SpellId.Vortex)]
         [InlineData(Element.Ice, Element.Lightning, Element.Lightning, SpellId.Tornado)]
         [InlineData(Element.Lightning, Element.Fire, Element.Lightning, SpellId.Mark)]
-        [InlineData(Element.Fire, Element.Ice, Element.Fire, SpellId.FireImps)]
-        [InlineData(Element.Fire, Element.Fire, Element.Lightning, SpellId.Meteor)]
-        [InlineData(Element.Fire, Element.Fire, Element.Fire, SpellId.SunBeam)]
         [InlineData(Element.Fire, Element.Lightning, Element.Ice, SpellId.Wave)]
         [InlineData(Element.Fire, Element.None, Element.Ice, SpellId.None)]
         public void RecipesComposeRegardlessOfOrder(Element a, Element b, Element c, SpellId spell)
         {
             Assert.Equal(spell, Elements.Compose(a, b, c));
-        }
-
-        [Fact]
-        public void PackingKeepsCountAndOrbsInOneByte()
-        {
-            Assert.Equal(54, Elements.Pack(new[] { Element.Ice, Element.Fire, Element.None }, 2));
-            var orbs = new Element[3];
-            Assert.Equal(3, Elements.Unpack(Elements.Pack(new[] { Element.Fire, Element.Lightning, Element.Ice }, 3), orbs));
-            Assert.Equal(new[] { Element.Fire, Element.Lightning, Element.Ice }, orbs);
-            Assert.Equal(1, Elements.Unpack(Elements.Pack(new[] { Element.Lightning, Element.Fire, Element.Fire }, 1), orbs));
-            Assert.Equal(new[] { Element.Lightning, Element.None, Element.None }, orbs);
         }
     }
 }

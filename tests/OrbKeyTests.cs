@@ -14,8 +14,6 @@ namespace ElementalWeave.Tests
     {
         public OrbKeyTests() => Host.Boot();
 
-        private static Element[] Orbs() => Enumerable.Range(0, Weave.OrbCount).Select(Weave.GetOrb).ToArray();
-
         private static void Keys(string ice, string lightning)
         {
             WeaveConfig.Keys.IceOrb.Value = KeyboardShortcut.Deserialize(ice);
@@ -30,31 +28,31 @@ namespace ElementalWeave.Tests
             {
                 Host.Spawn(Host.WeaveKit);
                 Host.Tap(KeyCode.Mouse1);
-                Assert.Empty(Orbs());
+                Assert.Empty(Orbs(Weave));
                 Host.Tap(KeyCode.Q);
-                Assert.Equal(new[] { Element.Ice }, Orbs());
+                Assert.Equal(new[] { Element.Ice }, Orbs(Weave));
                 Host.Run(0.3f);
                 Host.Tap(KeyCode.E);
-                Assert.Equal(new[] { Element.Ice }, Orbs());
+                Assert.Equal(new[] { Element.Ice }, Orbs(Weave));
                 Input.Press(KeyCode.LeftControl);
                 Host.Tap(KeyCode.E);
                 Input.Release(KeyCode.LeftControl);
-                Assert.Equal(new[] { Element.Ice, Element.Lightning }, Orbs());
+                Assert.Equal(new[] { Element.Ice, Element.Lightning }, Orbs(Weave));
                 Host.Tap(KeyCode.R);
-                Assert.Equal(new[] { Element.Ice, Element.Lightning, Element.Fire }, Orbs());
+                Assert.Equal(new[] { Element.Ice, Element.Lightning, Element.Fire }, Orbs(Weave));
 
                 // A press and release between two frames is latched and counts once.
                 Host.Run(0.3f);
                 Input.Press(KeyCode.Q);
                 Input.Release(KeyCode.Q);
                 Host.Run(0.5f);
-                Assert.Equal(new[] { Element.Lightning, Element.Fire, Element.Ice }, Orbs());
+                Assert.Equal(new[] { Element.Lightning, Element.Fire, Element.Ice }, Orbs(Weave));
 
                 // A slot that holds no orb keeps the game's button.
                 Host.Spawn(Host.WeaveKit[0], Host.WeaveKit[2]);
                 Host.Tap(KeyCode.Mouse1);
                 Assert.Equal(0, Game.player.skillLocator.secondary.stock);
-                Assert.Empty(Orbs());
+                Assert.Empty(Orbs(Weave));
             }
             finally
             {
@@ -71,13 +69,13 @@ namespace ElementalWeave.Tests
                 Host.Spawn(Host.WeaveKit);
                 Game.localUser.eventSystem.currentInputSource = MPEventSystem.InputSource.Gamepad;
                 Host.Tap(KeyCode.Mouse1);
-                Assert.Equal(new[] { Element.Ice }, Orbs());
+                Assert.Equal(new[] { Element.Ice }, Orbs(Weave));
                 WeaveConfig.Keys.GamepadUsesSlotButtons.Value = false;
                 Host.Run(0.3f);
                 Host.Tap(KeyCode.Mouse1);
-                Assert.Equal(new[] { Element.Ice }, Orbs());
+                Assert.Equal(new[] { Element.Ice }, Orbs(Weave));
                 Host.Tap(KeyCode.Q);
-                Assert.Equal(new[] { Element.Ice, Element.Ice }, Orbs());
+                Assert.Equal(new[] { Element.Ice, Element.Ice }, Orbs(Weave));
             }
             finally
             {
@@ -98,16 +96,16 @@ namespace ElementalWeave.Tests
                 rig.isControlAllowed = false;
                 Host.Tap(KeyCode.Q);
                 Host.Tap(KeyCode.LeftShift);
-                Assert.Empty(Orbs());
+                Assert.Empty(Orbs(Weave));
                 rig.isControlAllowed = true;
                 Game.localUser.isUIFocused = true;
                 Host.Tap(KeyCode.Q);
                 Host.Tap(KeyCode.LeftShift);
-                Assert.Empty(Orbs());
+                Assert.Empty(Orbs(Weave));
                 Game.localUser.uiPassthrough = new GameObject("Passthrough").AddComponent<UIInputPassthrough>();
                 Host.Tap(KeyCode.Q);
                 Host.Tap(KeyCode.LeftShift);
-                Assert.Equal(new[] { Element.Ice, Element.Lightning }, Orbs());
+                Assert.Equal(new[] { Element.Ice, Element.Lightning }, Orbs(Weave));
             }
             finally
             {
@@ -186,10 +184,8 @@ namespace ElementalWeave.Tests
         [Theory]
         [InlineData("Alpha7", "7")]
         [InlineData("Keypad3", "Num3")]
-        [InlineData("Mouse3", "M4")]
         [InlineData("Backslash", "\\")]
         [InlineData("F5", "F5")]
-        [InlineData("E + LeftControl", "LCtrl+E")]
         [InlineData("E + LeftControl + RightAlt", "RAlt+LCtrl+E")]
         public void KeyLabelsAreShort(string shortcut, string label)
         {

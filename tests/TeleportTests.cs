@@ -12,7 +12,7 @@ namespace ElementalWeave.Tests
     {
         public TeleportTests() => Host.Boot();
 
-        private const string TeleportButton = "Row4/ButtonContainer/Button1";
+        internal const string TeleportButton = "Row4/ButtonContainer/Button1";
 
         private static CharacterMotor Motor => Game.player.characterMotor;
 
@@ -22,6 +22,14 @@ namespace ElementalWeave.Tests
             Host.Tap(KeyCode.Space);
             Host.Run(0.2f);
             Assert.False(Motor.isGrounded);
+        }
+
+        /// <summary>Aims, jumps off the ground, then jumps again in the air: the teleport.</summary>
+        internal static void Teleport(Vector3 aim)
+        {
+            Aim(aim);
+            JumpOffGround();
+            Host.Tap(KeyCode.Space);
         }
 
         [Fact]
@@ -77,16 +85,12 @@ namespace ElementalWeave.Tests
             Host.Spawn(TeleportButton);
             Game.player.transform.position = new Vector3(0f, 1f, 30f);
             Host.Run(0.1f);
-            Aim(new Vector3(0f, 1.5f, 60f));
-            JumpOffGround();
-            Host.Tap(KeyCode.Space);
+            Teleport(new Vector3(0f, 1.5f, 60f));
             Host.Run(0.3f);
             Assert.InRange(Game.player.transform.position.z, 38.5f, 39.5f);
 
             Host.Spawn(TeleportButton);
-            Aim(new Vector3(0f, -3f, 10f));
-            JumpOffGround();
-            Host.Tap(KeyCode.Space);
+            Teleport(new Vector3(0f, -3f, 10f));
             var machine = EntityStateMachine.FindByCustomName(Game.player.gameObject, "Body");
             while (machine.state is States.WeaveBlink) World.Frame(Host.Frame);
             Assert.True(Motor.velocity.y > -0.7f);

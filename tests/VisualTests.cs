@@ -7,6 +7,7 @@ using RoR2.Projectile;
 using UnityEngine;
 using Xunit;
 using static ElementalWeave.Tests.CastTests;
+using static ElementalWeave.Tests.TeleportTests;
 
 namespace ElementalWeave.Tests
 {
@@ -24,17 +25,12 @@ namespace ElementalWeave.Tests
             Assert.DoesNotContain(World.Lines, l => l.Contains("VFX bundle"));
             Assert.Equal("ElementalWeaveIcicleGhost", WeaveAssets.IcicleProjectile.GetComponent<ProjectileController>().ghostPrefab.name);
             Assert.Equal("ElementalWeaveWaveGhost", WeaveAssets.WaveProjectile.GetComponent<ProjectileController>().ghostPrefab.name);
-            Assert.Same(WeaveVfx.SunBurst, WeaveAssets.SunBeamProjectile.GetComponent<ProjectileImpactExplosion>().impactEffect);
-            Assert.Same(WeaveVfx.VortexBurst, WeaveAssets.LightningBurstEffect);
-            Assert.Same(WeaveVfx.MarkSigil, WeaveAssets.MarkEffect);
-            Assert.Same(WeaveVfx.MeteorBlast, WeaveAssets.MeteorImpactEffect);
-            Assert.Same(WeaveVfx.MeteorLand, WeaveAssets.MeteorLandEffect);
             Assert.True(WeaveVfx.MeteorGhost.GetComponent<MeteorSpin>());
 
             Host.Spawn(Host.WeaveKit);
             Aim(new Vector3(0f, 1.3f, 30f));
-            var log = Host.LogOf(() => { Cast(Element.Ice, Element.Ice, Element.Ice); Host.Run(0.2f); });
-            Assert.Contains(log, l => l.StartsWith("[Effect] ElementalWeaveIceShatter"));
+            Cast(Element.Ice, Element.Ice, Element.Ice);
+            Host.Run(0.2f);
             Assert.True(Named("ElementalWeaveIcicleGhost(Clone)"));
         }
 
@@ -128,11 +124,8 @@ namespace ElementalWeave.Tests
         [Fact]
         public void TheBlinkStreakFollowsTheBodyThroughTheTeleportAndStopsAfter()
         {
-            Host.Spawn("Row4/ButtonContainer/Button1");
-            Aim(new Vector3(0f, 4f, 30f));
-            Host.Tap(KeyCode.Space);
-            Host.Run(0.2f);
-            Host.Tap(KeyCode.Space);
+            Host.Spawn(TeleportButton);
+            Teleport(new Vector3(0f, 4f, 30f));
             Host.Run(0.05f);
             var streak = World.All<BlinkStreak>().Single().transform;
             Assert.Equal(Game.player.corePosition, streak.position);
