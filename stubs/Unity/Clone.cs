@@ -36,7 +36,7 @@ namespace UnityEngine
                 t.SetParentQuiet(parent);
                 if (!worldPositionStays && position == null)
                 {
-                    t.localPosition = sourceRoot.transform.localPosition;
+                    t.local = sourceRoot.transform.local; // a RectTransform keeps its anchoredPosition
                     t.localRotation = sourceRoot.transform.localRotation;
                 }
             }
