@@ -13,7 +13,7 @@ namespace ElementalWeave.Tests
         public CastTests() => Host.Boot();
 
         internal static WeaveController Weave => Game.player.GetComponent<WeaveController>();
-        internal static Element[] Orbs(WeaveController w) => Enumerable.Range(0, w.OrbCount).Select(w.GetOrb).ToArray();
+        internal static Element[] Orbs() => Enumerable.Range(0, Weave.OrbCount).Select(Weave.GetOrb).ToArray();
         internal static CharacterBody Body(string name) => World.All<CharacterBody>().First(b => b.name == name);
 
         internal static void Aim(Vector3 point) => Game.playerMaster.GetComponent<PlayerCharacterMasterController>().aimPoint = point;

@@ -50,7 +50,7 @@ namespace ElementalWeave.Tests
             Assert.Equal(2, Wire.Outbox.Count(m => m.type == typeof(OrbStateToClients) && m.to == NetworkDestination.Clients));
             BecomeClientSeeingTheHostsBody();
             Assert.Equal(2, Wire.Deliver(NetworkDestination.Clients));
-            Assert.Equal(new[] { Element.Fire, Element.Ice }, Orbs(Weave));
+            Assert.Equal(new[] { Element.Fire, Element.Ice }, Orbs());
         }
 
         [Fact]
@@ -65,7 +65,7 @@ namespace ElementalWeave.Tests
             Game.player.ownedByOtherMachine = true;
             UnityEngine.Object.DestroyImmediate(Weave);
             Assert.Equal(1, Wire.Deliver(NetworkDestination.Server));
-            Assert.Equal(new[] { Element.Lightning }, Orbs(Weave));
+            Assert.Equal(new[] { Element.Lightning }, Orbs());
             Assert.Single(Wire.Outbox, m => m.type == typeof(OrbStateToClients));
         }
 
@@ -77,24 +77,24 @@ namespace ElementalWeave.Tests
             var weave = Weave;
             byte One(Element e) => Elements.Pack(new[] { e, Element.None, Element.None }, 1);
             weave.ApplyRemoteOrbs(One(Element.Ice), 250);
-            Assert.Equal(new[] { Element.Ice }, Orbs(weave));
+            Assert.Equal(new[] { Element.Ice }, Orbs());
             weave.ApplyRemoteOrbs(One(Element.Fire), 2);
-            Assert.Equal(new[] { Element.Fire }, Orbs(weave));
+            Assert.Equal(new[] { Element.Fire }, Orbs());
             weave.ApplyRemoteOrbs(One(Element.Lightning), 250);
-            Assert.Equal(new[] { Element.Fire }, Orbs(weave));
+            Assert.Equal(new[] { Element.Fire }, Orbs());
             weave.ApplyRemoteOrbs(One(Element.Lightning), 2);
-            Assert.Equal(new[] { Element.Fire }, Orbs(weave));
+            Assert.Equal(new[] { Element.Fire }, Orbs());
             var three = new[] { Element.Fire, Element.Lightning, Element.Ice };
             weave.ApplyRemoteOrbs(Elements.Pack(three, 3), 3);
-            Assert.Equal(three, Orbs(weave));
+            Assert.Equal(three, Orbs());
             weave.ApplyRemoteOrbs(0, 4);
-            Assert.Empty(Orbs(weave));
+            Assert.Empty(Orbs());
 
             Game.player.ownedByOtherMachine = false;
             weave.ApplyRemoteOrbs(One(Element.Ice), 5);
-            Assert.Empty(Orbs(weave));
+            Assert.Empty(Orbs());
             new OrbStateToClients(Game.player.gameObject, One(Element.Ice), 6).OnReceived();
-            Assert.Empty(Orbs(weave));
+            Assert.Empty(Orbs());
         }
 
         private static T Field<T>(object o, string name)

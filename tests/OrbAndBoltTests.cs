@@ -28,18 +28,17 @@ namespace ElementalWeave.Tests
         public void OrbKeysAddOrbsThatOrbitAndTheFourthDropsTheOldest()
         {
             var body = Host.Spawn(Host.WeaveKit);
-            var weave = Weave;
             Host.Tap(KeyCode.Mouse1);
             Host.Tap(KeyCode.R);
             Host.Run(0.3f);
             Host.Tap(KeyCode.R);
-            Assert.Equal(new[] { Element.Ice, Element.Fire, Element.Fire }, Orbs(weave));
+            Assert.Equal(new[] { Element.Ice, Element.Fire, Element.Fire }, Orbs());
             Host.Tap(KeyCode.LeftShift);
-            Assert.Equal(new[] { Element.Fire, Element.Fire, Element.Lightning }, Orbs(weave));
+            Assert.Equal(new[] { Element.Fire, Element.Fire, Element.Lightning }, Orbs());
 
             // The slot's 0.25 s cooldown: a second tap at once adds nothing.
             Host.Tap(KeyCode.LeftShift);
-            Assert.Equal(new[] { Element.Fire, Element.Fire, Element.Lightning }, Orbs(weave));
+            Assert.Equal(new[] { Element.Fire, Element.Fire, Element.Lightning }, Orbs());
 
             var shown = World.All<Transform>().Where(t => t.name.StartsWith("ElementalWeaveOrb") && !t.parent).ToList();
             Assert.Equal(3, shown.Count);

@@ -28,31 +28,31 @@ namespace ElementalWeave.Tests
             {
                 Host.Spawn(Host.WeaveKit);
                 Host.Tap(KeyCode.Mouse1);
-                Assert.Empty(Orbs(Weave));
+                Assert.Empty(Orbs());
                 Host.Tap(KeyCode.Q);
-                Assert.Equal(new[] { Element.Ice }, Orbs(Weave));
+                Assert.Equal(new[] { Element.Ice }, Orbs());
                 Host.Run(0.3f);
                 Host.Tap(KeyCode.E);
-                Assert.Equal(new[] { Element.Ice }, Orbs(Weave));
+                Assert.Equal(new[] { Element.Ice }, Orbs());
                 Input.Press(KeyCode.LeftControl);
                 Host.Tap(KeyCode.E);
                 Input.Release(KeyCode.LeftControl);
-                Assert.Equal(new[] { Element.Ice, Element.Lightning }, Orbs(Weave));
+                Assert.Equal(new[] { Element.Ice, Element.Lightning }, Orbs());
                 Host.Tap(KeyCode.R);
-                Assert.Equal(new[] { Element.Ice, Element.Lightning, Element.Fire }, Orbs(Weave));
+                Assert.Equal(new[] { Element.Ice, Element.Lightning, Element.Fire }, Orbs());
 
                 // A press and release between two frames is latched and counts once.
                 Host.Run(0.3f);
                 Input.Press(KeyCode.Q);
                 Input.Release(KeyCode.Q);
                 Host.Run(0.5f);
-                Assert.Equal(new[] { Element.Lightning, Element.Fire, Element.Ice }, Orbs(Weave));
+                Assert.Equal(new[] { Element.Lightning, Element.Fire, Element.Ice }, Orbs());
 
                 // A slot that holds no orb keeps the game's button.
                 Host.Spawn(Host.WeaveKit[0], Host.WeaveKit[2]);
                 Host.Tap(KeyCode.Mouse1);
                 Assert.Equal(0, Game.player.skillLocator.secondary.stock);
-                Assert.Empty(Orbs(Weave));
+                Assert.Empty(Orbs());
             }
             finally
             {
@@ -69,13 +69,13 @@ namespace ElementalWeave.Tests
                 Host.Spawn(Host.WeaveKit);
                 Game.localUser.eventSystem.currentInputSource = MPEventSystem.InputSource.Gamepad;
                 Host.Tap(KeyCode.Mouse1);
-                Assert.Equal(new[] { Element.Ice }, Orbs(Weave));
+                Assert.Equal(new[] { Element.Ice }, Orbs());
                 WeaveConfig.Keys.GamepadUsesSlotButtons.Value = false;
                 Host.Run(0.3f);
                 Host.Tap(KeyCode.Mouse1);
-                Assert.Equal(new[] { Element.Ice }, Orbs(Weave));
+                Assert.Equal(new[] { Element.Ice }, Orbs());
                 Host.Tap(KeyCode.Q);
-                Assert.Equal(new[] { Element.Ice, Element.Ice }, Orbs(Weave));
+                Assert.Equal(new[] { Element.Ice, Element.Ice }, Orbs());
             }
             finally
             {
@@ -96,16 +96,16 @@ namespace ElementalWeave.Tests
                 rig.isControlAllowed = false;
                 Host.Tap(KeyCode.Q);
                 Host.Tap(KeyCode.LeftShift);
-                Assert.Empty(Orbs(Weave));
+                Assert.Empty(Orbs());
                 rig.isControlAllowed = true;
                 Game.localUser.isUIFocused = true;
                 Host.Tap(KeyCode.Q);
                 Host.Tap(KeyCode.LeftShift);
-                Assert.Empty(Orbs(Weave));
+                Assert.Empty(Orbs());
                 Game.localUser.uiPassthrough = new GameObject("Passthrough").AddComponent<UIInputPassthrough>();
                 Host.Tap(KeyCode.Q);
                 Host.Tap(KeyCode.LeftShift);
-                Assert.Equal(new[] { Element.Ice, Element.Lightning }, Orbs(Weave));
+                Assert.Equal(new[] { Element.Ice, Element.Lightning }, Orbs());
             }
             finally
             {
