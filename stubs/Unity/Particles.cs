@@ -51,7 +51,7 @@ namespace UnityEngine
         public void Emit(EmitParams p, int count)
         {
             for (int i = 0; i < count && alive.Count < settings.maxParticles; i++)
-                alive.Add(new Particle { position = p.position, startColor = new Color32(255, 255, 255, 255)});
+                alive.Add(new Particle { position = p.position, startColor = new Color32(255, 255, 255, 255) });
         }
 
         public int GetParticles(Particle[] buffer)
