@@ -126,9 +126,9 @@ namespace ElementalWeave.Core
 
         private void PublishOrbs()
         {
-            // Pre-increment, so the first published sequence is 1 and 0 stays the fresh-receiver
-            // value.
-            orbSequence++;
+            // Pre-increment, skipping 0 on wraparound, so the first published sequence is 1 and 0
+            // stays the fresh-receiver value.
+            if (++orbSequence == 0) orbSequence = 1;
             OrbSync.Publish(this, Elements.Pack(orbs, orbCount), orbSequence);
         }
 
