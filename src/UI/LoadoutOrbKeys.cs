@@ -291,8 +291,10 @@ namespace ElementalWeave.UI
                 // it cancels without binding.
                 if (k == KeyCode.Mouse0)
                 {
-                    // Click elsewhere to cancel, over the button to bind mouse button one.
-                    if (!PointerOver()) listening = false;
+                    // Click elsewhere to cancel, over the button to bind mouse button one; the
+                    // click's own Toggle then ends listening.
+                    if (PointerOver()) Assign(k);
+                    else listening = false;
                     return;
                 }
                 if (k == KeyCode.Escape) { listening = false; return; }
