@@ -307,9 +307,10 @@ namespace ElementalWeave.UI
                     : element == Element.Ice ? WeaveAssets.UiSnowflake
                     : element == Element.Lightning ? WeaveAssets.UiGlow  // the bolt itself is drawn by OrbFx; this is just a faint core
                     : WeaveAssets.UiGlow;
-                // Rotation is reset on every change, so an ice glyph's spin does not carry over to
-                // the next element.
+                // Rotation and scale are reset on every change, so an ice glyph's spin or a fire
+                // glyph's stretch does not carry over to the next element.
                 inner.rectTransform.localRotation = Quaternion.identity;
+                inner.rectTransform.localScale = Vector3.one;
                 Centre(inner.rectTransform, PipSize * (element == Element.Fire ? 0.66f : 0.62f));
                 // Fire's glyph is narrower than it is tall (13 by about 17). The other elements
                 // keep the square 0.62 size set on the previous line.
