@@ -381,9 +381,9 @@ namespace ElementalWeave.Content
             SetFlightLoop(MeteorProjectile, meteorTemplate);
 
             // The sunder wave's ghost, scaled down, with no flight loop.
-            GameObject owner = Load<GameObject>("RoR2/Base/Brother/BrotherSunderWave.prefab");
-            GameObject sunGhost = CloneGhost(GhostOf(owner), "ElementalWeaveWaveGhost", 0.8f);
-            WaveProjectile = BuildProjectile("ElementalWeaveWave", firebolt, sunGhost, true, typeof(Spells.WaveFront));
+            GameObject waveTemplate = Load<GameObject>("RoR2/Base/Brother/BrotherSunderWave.prefab");
+            GameObject waveGhost = CloneGhost(GhostOf(waveTemplate), "ElementalWeaveWaveGhost", 0.8f);
+            WaveProjectile = BuildProjectile("ElementalWeaveWave", firebolt, waveGhost, true, typeof(Spells.WaveFront));
             SetFlightLoop(WaveProjectile, null);
 
             BuildSunBeam();
@@ -606,14 +606,14 @@ namespace ElementalWeave.Content
         {
             foreach (ParticleSystem particles in root.GetComponentsInChildren<ParticleSystem>(true))
             {
-                bool generator = false;
+                bool skipped = false;
                 // The walk stops at the root, so a root with the skip name does not exempt
                 // everything under it.
                 for (Transform node = particles.transform; node && node != root.transform; node = node.parent)
                 {
-                    if (node.name == skipBranch) { generator = true; break; }
+                    if (node.name == skipBranch) { skipped = true; break; }
                 }
-                if (!generator)
+                if (!skipped)
                 {
                     ParticleSystem.MainModule main = particles.main;
                     main.loop = true;

@@ -312,8 +312,8 @@ namespace ElementalWeave.Content
 
         private static string Legend(string i, string l, string f, string iceWord, string lightningWord, string fireWord)
         {
-            return Ice + i + "</color> " + iceWord + ", <color=#A08CFF>" + l + "</color> " + lightningWord
-                + ", <color=#FF8533>" + f + "</color> " + fireWord;
+            return Ice + i + End + " " + iceWord + ", " + Lightning + l + End + " " + lightningWord
+                + ", " + Fire + f + End + " " + fireWord;
         }
 
         /// <summary>
