@@ -31,16 +31,16 @@ namespace ElementalWeave.Content
         {
             if (WeaveVfx.WallMarker && WeaveVfx.WallBand)
             {
-                var marker = new GameObject("ElementalWeaveIceWallIndicator");
+                var root = new GameObject("ElementalWeaveIceWallIndicator");
                 // Band and markers are children of one root, so SetVisible and Destroy act on all
                 // of them.
-                var band = Object.Instantiate(WeaveVfx.WallBand, marker.transform).transform;
-                var indicator = new IceWallIndicator(marker, band, false);
+                var band = Object.Instantiate(WeaveVfx.WallBand, root.transform).transform;
+                var indicator = new IceWallIndicator(root, band, false);
                 // The marker count is fixed here from config. Place fills only as many markers as
                 // there are points.
                 int count = Mathf.Max(1, WeaveConfig.IceWall.SpikeCount.Value);
                 for (int i = 0; i < count; i++)
-                    indicator.markers.Add(Object.Instantiate(WeaveVfx.WallMarker, marker.transform).transform);
+                    indicator.markers.Add(Object.Instantiate(WeaveVfx.WallMarker, root.transform).transform);
                 return indicator;
             }
             if (!PrepWall.areaIndicatorPrefab) return null;

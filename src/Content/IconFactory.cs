@@ -214,10 +214,10 @@ namespace ElementalWeave.Content
                 float dist = Len(hx, hy) + Mathf.Min(inRect, 0f) - 0.2f;
                 // The darker inner face gives way to the bright rim across the outer 0.1 of the
                 // key.
-                float pressed = Mathf.Clamp01((dist + 0.1f) / 0.04f);
+                float rim = Mathf.Clamp01((dist + 0.1f) / 0.04f);
                 float lift = 0.1f * Mathf.Clamp01((y - 0.5f) / 0.3f);
                 float press = 0.07f * Mathf.Clamp01((-0.62f - y) / 0.2f);
-                float value = Mathf.Lerp(0.16f + lift - press, 0.92f, pressed);
+                float value = Mathf.Lerp(0.16f + lift - press, 0.92f, rim);
                 return new Color(value, value, value, Edge(-dist));
             });
         }

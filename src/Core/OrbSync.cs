@@ -24,14 +24,14 @@ namespace ElementalWeave.Core
             {
                 return;
             }
-            var body = controller.body.gameObject;
+            var bodyObject = controller.body.gameObject;
             if (NetworkServer.active)
             {
-                new OrbStateToClients(body, packed, sequence).Send(NetworkDestination.Clients);
+                new OrbStateToClients(bodyObject, packed, sequence).Send(NetworkDestination.Clients);
             }
             else if (NetworkClient.active)
             {
-                new OrbStateToServer(body, packed, sequence).Send(NetworkDestination.Server);
+                new OrbStateToServer(bodyObject, packed, sequence).Send(NetworkDestination.Server);
             }
         }
 

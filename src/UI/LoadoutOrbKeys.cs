@@ -263,9 +263,9 @@ namespace ElementalWeave.UI
             if (profile != null && slot && slot.skillFamily)
             {
                 // Dimmed unless the row has an orb selected.
-                uint slotIndex = profile.loadout.bodyLoadoutManager.GetSkillVariant(bodyIndex, this.slotIndex);
-                bool orb = slotIndex < (uint)slot.skillFamily.variants.Length
-                    && slot.skillFamily.variants[(int)slotIndex].skillDef is OrbSkillDef;
+                uint variantIndex = profile.loadout.bodyLoadoutManager.GetSkillVariant(bodyIndex, this.slotIndex);
+                bool orb = variantIndex < (uint)slot.skillFamily.variants.Length
+                    && slot.skillFamily.variants[(int)variantIndex].skillDef is OrbSkillDef;
                 group.alpha = orb || listening ? 1f : 0.5f;
             }
             if (listening) Listen();
