@@ -104,8 +104,7 @@ namespace ElementalWeave.Content
             var direction = step / distance;
             // Stops half a unit short of geometry so meshes don't poke into walls.
             const float ProbeSlack = 0.5f;
-            var world = RoR2.LayerIndex.world;
-            if (Physics.Raycast(origin, direction, distance + ProbeSlack, world.mask, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(origin, direction, distance + ProbeSlack, RoR2.LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
             {
                 velocity = Vector3.zero;
                 return;

@@ -32,7 +32,7 @@ namespace ElementalWeave.Spells
             // its own.
             if (stepDist > 0.001f &&
                 Physics.Raycast(lastPosition, step / stepDist, out RaycastHit wall,
-                                stepDist, (int)LayerIndex.world.mask,
+                                stepDist, LayerIndex.world.mask,
                                 QueryTriggerInteraction.Ignore))
             {
                 // The damage sweep below is cut short at the wall point.

@@ -124,12 +124,10 @@ namespace ElementalWeave.Spells {
 
             // Walls stop the ball: pre-check the straight-ahead move with a generous margin.
             // A wall that close blows it up on the spot.
-            Vector3 fromCore = from;
-            Vector3 forwardDir = direction;
             // Looks ahead this frame's step plus 60% of BallHeight (about 1.14), so the ball
             // detonates before its body reaches the wall.
             float margin = step + BallHeight * 0.6f;
-            if (Physics.Raycast(fromCore, forwardDir, margin, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) {
+            if (Physics.Raycast(from, direction, margin, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) {
                 Explode();
                 return;
             }

@@ -156,7 +156,7 @@ namespace ElementalWeave.States
             // invalid.
             goodPlacement = false;
             if (Physics.Raycast(ray, out RaycastHit hit, maxDistance + extraDistance,
-                                (int)LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                                LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
             {
                 point = hit.point;
                 // The wall faces the flattened raw aim direction, not the camera-adjusted ray.

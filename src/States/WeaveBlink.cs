@@ -69,11 +69,11 @@ namespace ElementalWeave.States
             ray.origin = ray.GetPoint(extraDistance);
 
             float maxRange = Mathf.Max(1f, WeaveConfig.Teleport.Distance.Value);
-            float body = characterBody ? characterBody.radius : 0.5f;
+            float bodyRadius = characterBody ? characterBody.radius : 0.5f;
 
             Vector3 target = Physics.Raycast(ray, out RaycastHit hit, maxRange,
-                                             (int)LayerIndex.world.mask, QueryTriggerInteraction.Ignore)
-                ? hit.point + hit.normal * (body + 0.3f)
+                                             LayerIndex.world.mask, QueryTriggerInteraction.Ignore)
+                ? hit.point + hit.normal * (bodyRadius + 0.3f)
                 : ray.GetPoint(maxRange);
 
             Vector3 delta = target - from;
