@@ -128,7 +128,7 @@ namespace ElementalWeave.Content
                 edgeRenderer.GetPropertyBlock(block);
                 block.SetFloat(FadeId, alpha);
                 // A bright flash at the start of each tick.
-                block.SetFloat(BoostId, 1f + LingerTime * Mathf.Exp(-since * 8f));
+                block.SetFloat(BoostId, 1f + 1.2f * Mathf.Exp(-since * 8f));
                 edgeRenderer.SetPropertyBlock(block);
             }
 

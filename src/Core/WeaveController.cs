@@ -57,7 +57,7 @@ namespace ElementalWeave.Core
             // most 3 and element values from 0 to 3. Example: count 2, orbs 1 and 3 give 2 | 1<<2
             // | 3<<4 = 54.
             int packed = count & 3;
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < WeaveController.MaxOrbs; i++)
                 packed |= ((int)orbs[i] & 3) << (2 + i * 2);
             return (byte)packed;
         }
@@ -65,7 +65,7 @@ namespace ElementalWeave.Core
         internal static int Unpack(byte packed, Element[] orbs)
         {
             int count = packed & 3;
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < WeaveController.MaxOrbs; i++)
                 orbs[i] = i < count ? (Element)((packed >> (2 + i * 2)) & 3) : Element.None;
             return count;
         }
@@ -74,8 +74,8 @@ namespace ElementalWeave.Core
     internal sealed class OrbDisplay
     {
         private readonly WeaveController owner;
-        private readonly GameObject[] instances = new GameObject[3];
-        private readonly Element[] shown = new Element[3];
+        private readonly GameObject[] instances = new GameObject[WeaveController.MaxOrbs];
+        private readonly Element[] shown = new Element[WeaveController.MaxOrbs];
         private float angle;
 
         internal OrbDisplay(WeaveController owner)
@@ -90,7 +90,7 @@ namespace ElementalWeave.Core
             // destroys their instances.
             bool visible = body && body.healthComponent && body.healthComponent.alive && !body.hasCloakBuff;
 
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < WeaveController.MaxOrbs; i++)
             {
                 Element element = visible ? owner.GetOrb(i) : Element.None;
                 // An instance is only rebuilt when a slot's element changes, not every frame.
@@ -108,7 +108,7 @@ namespace ElementalWeave.Core
             angle = Mathf.Repeat(angle + speed * deltaTime, 360f);
             float radius = WeaveConfig.General.OrbRadius.Value + body.radius * 0.5f;
             Vector3 center = body.corePosition + Vector3.up * 0.6f;
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < WeaveController.MaxOrbs; i++)
             {
                 if (!instances[i]) continue;
                 // The three orbs are spaced 120 degrees apart around the body.

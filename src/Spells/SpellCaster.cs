@@ -14,7 +14,7 @@ namespace ElementalWeave.Spells {
         static readonly List<Vector3> wallPoints = new List<Vector3>();
 
         internal static DamageTypeCombo SpellDamage(DamageType type)
-            => new DamageTypeCombo((DamageTypeCombo)type, DamageTypeExtended.Generic, DamageSource.Special);
+            => new DamageTypeCombo(type, DamageTypeExtended.Generic, DamageSource.Special);
 
         internal static void Execute(SpellId spell, CastContext ctx) {
             if (!NetworkServer.active || !ctx.body) return;
@@ -234,7 +234,7 @@ namespace ElementalWeave.Spells {
         static void Wave(CastContext ctx) {
             Vector3 direction = SpellUtil.Flat(ctx.aim.direction);
             Vector3 start = ctx.body.footPosition + direction * 1f;
-            if (SpellUtil.TryGround(start, 2f, 60f, out Vector3 ground)) start = ground;
+            if (SpellUtil.TryGround(start, 2f, WaveFront.MaxDrop, out Vector3 ground)) start = ground;
             start += Vector3.up * WaveFront.Height;
             Vector3 toTarget = ctx.target - start;
             // Only horizontal distance counts, clamped to the configured min and max range.

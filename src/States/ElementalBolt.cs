@@ -40,13 +40,13 @@ namespace ElementalWeave.States
             {
                 case Element.Ice:
                     // Every element keeps a Utility damage source; only the damage type changes.
-                    fireProjectileInfo.damageTypeOverride = new DamageTypeCombo(DamageType.Freeze2s, 0, DamageSource.Utility);
+                    fireProjectileInfo.damageTypeOverride = new DamageTypeCombo(DamageType.Freeze2s, DamageTypeExtended.Generic, DamageSource.Utility);
                     break;
                 case Element.Lightning:
-                    fireProjectileInfo.damageTypeOverride = new DamageTypeCombo(DamageType.Shock5s, 0, DamageSource.Utility);
+                    fireProjectileInfo.damageTypeOverride = new DamageTypeCombo(DamageType.Shock5s, DamageTypeExtended.Generic, DamageSource.Utility);
                     break;
                 default:
-                    fireProjectileInfo.damageTypeOverride = new DamageTypeCombo(DamageType.IgniteOnHit, 0, DamageSource.Utility);
+                    fireProjectileInfo.damageTypeOverride = new DamageTypeCombo(DamageType.IgniteOnHit, DamageTypeExtended.Generic, DamageSource.Utility);
                     break;
             }
         }

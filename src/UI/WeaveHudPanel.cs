@@ -37,7 +37,7 @@ namespace ElementalWeave.UI
         /// slots[(int)id] is valid only for real spells.
         /// </summary>
         readonly SpellSlot[] slots = new SpellSlot[11];
-        readonly OrbPip[] pips = new OrbPip[3];
+        readonly OrbPip[] pips = new OrbPip[WeaveController.MaxOrbs];
         OrbFx fx;
         TextMeshProUGUI spellText;
         GameObject manaRoot;
@@ -507,7 +507,7 @@ namespace ElementalWeave.UI
                 var particle = Spawn(
                     WeaveAssets.UiFlame,
                     start,
-                    new Vector2(Random.Range(-3f, 3f), Random.Range(22f, PipSpacing)) * speed,
+                    new Vector2(Random.Range(-3f, 3f), Random.Range(22f, 34f)) * speed,
                     new Vector2(0f, 16f),
                     Random.Range(0.4f, 0.65f),
                     mid,
