@@ -3,136 +3,252 @@ using UnityEngine;
 
 namespace ElementalWeave.Core
 {
-    internal static class Elements
+    /// <summary>Casts, orbs, cooldowns and mana.</summary>
+    public class WeaveController : MonoBehaviour
     {
-        internal static readonly Color IceColor = new Color(0.55f, 0.85f, 1f);
-        internal static readonly Color LightningColor = new Color(0.62f, 0.55f, 1f);
-        internal static readonly Color FireColor = new Color(1f, 0.52f, 0.2f);
+        public const int MaxOrbs = 3;
 
-        internal static Color ColorOf(Element element)
+        public CharacterBody body { get; private set; }
+        public int OrbCount { get { return orbCount; } }
+        public int CastCount { get; private set; }
+        public SpellId LastCast { get; private set; }
+        public float Mana { get { return mana; } }
+        public float GlobalDelayRemaining { get { return globalDelay; } }
+        /// <summary>Counts up with every publish; unsigned, so it wraps.</summary>
+        private byte orbSequence;
+
+        private readonly Element[] orbs = new Element[MaxOrbs];
+        private int orbCount;
+        /// <summary>
+        /// Indexed by SpellId as a byte; slot 0 belongs to None and is skipped in FixedUpdate.
+        /// </summary>
+        private readonly float[] cooldowns = new float[11];
+        private readonly float[] cooldownTotals = new float[11];
+        private float globalDelay;
+        private float mana;
+        private int boltCycle;
+        private int boltHand;
+        private OrbDisplay display;
+
+        public static WeaveController Ensure(CharacterBody body)
         {
-            switch (element)
+            if (!body)
             {
-                case Element.Ice: return IceColor;
-                case Element.Lightning: return LightningColor;
-                case Element.Fire: return FireColor;
-                default: return Color.gray;
+                return null;
+            }
+            var controller = body.GetComponent<WeaveController>();
+            return controller ? controller : body.gameObject.AddComponent<WeaveController>();
+        }
+
+        private void Awake()
+        {
+            body = GetComponent<CharacterBody>();
+            mana = WeaveConfig.Mana.Max.Value;
+            display = new OrbDisplay(this);
+        }
+
+        private void FixedUpdate()
+        {
+            var dt = Time.fixedDeltaTime;
+            for (var i = 1; i < cooldowns.Length; i++)
+            {
+                if (cooldowns[i] > 0f)
+                {
+                    cooldowns[i] = Mathf.Max(0f, cooldowns[i] - dt);
+                }
+            }
+            if (globalDelay > 0f)
+            {
+                globalDelay = Mathf.Max(0f, globalDelay - dt);
+            }
+            if (WeaveConfig.Mana.Enabled.Value)
+            {
+                // Regen runs only while mana is enabled and caps at the configured maximum.
+                mana = Mathf.Min(WeaveConfig.Mana.Max.Value, mana + WeaveConfig.Mana.Regen.Value * dt);
             }
         }
 
-        internal static SpellId Compose(Element a, Element b, Element c)
+        private void LateUpdate()
         {
-            int ice = 0, lightning = 0, fire = 0;
-            Count(a, ref ice, ref lightning, ref fire);
-            Count(b, ref ice, ref lightning, ref fire);
-            Count(c, ref ice, ref lightning, ref fire);
-            // Any None element makes the total fall below 3, so incomplete sets make no spell.
-            if (ice + lightning + fire != 3) return SpellId.None;
-
-            if (ice == 3) return SpellId.Icicle;
-            if (lightning == 3) return SpellId.Vortex;
-            if (fire == 3) return SpellId.SunBeam;
-            if (ice == 1 && lightning == 1 && fire == 1) return SpellId.Wave;
-            if (ice == 2) return lightning == 1 ? SpellId.Vanish : SpellId.IceWall;
-            if (lightning == 2) return ice == 1 ? SpellId.Tornado : SpellId.Mark;
-            // All other mixes are two fire plus one ice or one lightning: FireImps with ice,
-            // Meteor with lightning.
-            return ice == 1 ? SpellId.FireImps : SpellId.Meteor;
+            display.Update(Time.deltaTime);
         }
 
-        private static void Count(Element e, ref int ice, ref int lightning, ref int fire)
+        private void OnDestroy()
         {
-            switch (e)
+            display.Destroy();
+        }
+
+        public Element GetOrb(int index)
+        {
+            return index >= 0 && index < orbCount ? orbs[index] : Element.None;
+        }
+
+        /// <summary><see cref="SpellId.None"/> until three orbs are held.</summary>
+        public SpellId PendingSpell { get { return orbCount == MaxOrbs ? Elements.Compose(orbs[0], orbs[1], orbs[2]) : SpellId.None; } }
+
+        public int CountOrbs(Element element)
+        {
+            var count = 0;
+            for (var i = 0; i < orbCount; i++)
             {
-                case Element.Ice: ice++; break;
-                case Element.Lightning: lightning++; break;
-                case Element.Fire: fire++; break;
+                if (orbs[i] == element)
+                {
+                    count++;
+                }
             }
-        }
-
-        // Two bits of count plus two bits per orb.
-        internal static byte Pack(Element[] orbs, int count)
-        {
-            // Count and orb values are each kept to 2 bits, so packing only works with count at
-            // most 3 and element values from 0 to 3. Example: count 2, orbs 1 and 3 give 2 | 1<<2
-            // | 3<<4 = 54.
-            int packed = count & 3;
-            for (int i = 0; i < WeaveController.MaxOrbs; i++)
-                packed |= ((int)orbs[i] & 3) << (2 + i * 2);
-            return (byte)packed;
-        }
-
-        internal static int Unpack(byte packed, Element[] orbs)
-        {
-            int count = packed & 3;
-            for (int i = 0; i < WeaveController.MaxOrbs; i++)
-                orbs[i] = i < count ? (Element)((packed >> (2 + i * 2)) & 3) : Element.None;
             return count;
         }
-    }
 
-    internal sealed class OrbDisplay
-    {
-        private readonly WeaveController owner;
-        private readonly GameObject[] instances = new GameObject[WeaveController.MaxOrbs];
-        private readonly Element[] shown = new Element[WeaveController.MaxOrbs];
-        private float angle;
-
-        internal OrbDisplay(WeaveController owner)
+        /// <summary>Oldest gives way when full.</summary>
+        public void AddOrbAuthority(Element element)
         {
-            this.owner = owner;
+            // Shifts left, dropping the oldest: holding Ice, Fire, Fire and adding Lightning gives
+            // Fire, Fire, Lightning.
+            if (orbCount == MaxOrbs)
+            {
+                orbs[0] = orbs[1];
+                orbs[1] = orbs[2];
+                orbCount--;
+            }
+            orbs[orbCount++] = element;
+            PublishOrbs();
         }
 
-        internal void Update(float deltaTime)
+        private void ClearOrbsAuthority()
         {
-            CharacterBody body = owner.body;
-            // Orbs are hidden while cloaked or dead, by treating every slot as None, which
-            // destroys their instances.
-            bool visible = body && body.healthComponent && body.healthComponent.alive && !body.hasCloakBuff;
-
-            for (int i = 0; i < WeaveController.MaxOrbs; i++)
+            for (var i = 0; i < MaxOrbs; i++)
             {
-                Element element = visible ? owner.GetOrb(i) : Element.None;
-                // An instance is only rebuilt when a slot's element changes, not every frame.
-                if (element == shown[i]) continue;
-                if (instances[i]) Object.Destroy(instances[i]);
-                instances[i] = null;
-                shown[i] = element;
-                GameObject prefab = Content.WeaveAssets.OrbDisplayPrefab(element);
-                if (prefab)
-                    instances[i] = Object.Instantiate(prefab);
+                orbs[i] = Element.None;
             }
-            if (!visible) return;
-
-            float speed = WeaveConfig.General.OrbSpinSpeed.Value;
-            angle = Mathf.Repeat(angle + speed * deltaTime, 360f);
-            float radius = WeaveConfig.General.OrbRadius.Value + body.radius * 0.5f;
-            Vector3 center = body.corePosition + Vector3.up * 0.6f;
-            for (int i = 0; i < WeaveController.MaxOrbs; i++)
-            {
-                if (!instances[i]) continue;
-                // The three orbs are spaced 120 degrees apart around the body.
-                float a = angle + i * 120f;
-                Quaternion rotation = Quaternion.Euler(0f, a, 0f);
-                Vector3 offset = rotation * Vector3.forward * radius;
-                // Offsetting the phase per index keeps the orbs from bobbing together.
-                float bob = Mathf.Sin(Time.time * 2.5f + i * 2.1f) * 0.12f;
-                Transform t = instances[i].transform;
-                t.position = center + offset + Vector3.up * bob;
-                // Orbs face along their direction of travel, which flips when the spin speed is
-                // negative.
-                Vector3 tangent = rotation * (speed >= 0f ? Vector3.right : Vector3.left);
-                t.rotation = Util.QuaternionSafeLookRotation(tangent);
-            }
+            orbCount = 0;
+            PublishOrbs();
         }
 
-        internal void Destroy()
+        private void PublishOrbs()
         {
-            for (int i = 0; i < instances.Length; i++)
+            // Pre-increment, skipping 0 on wraparound, so the first published sequence is 1 and 0
+            // stays the fresh-receiver value.
+            if (++orbSequence == 0) orbSequence = 1;
+            OrbSync.Publish(this, Elements.Pack(orbs, orbCount), orbSequence);
+        }
+
+        /// <summary>A sequence that doesn't step ahead is an old state; without the ordering, a late packet would put a spent orb back.</summary>
+        public void ApplyRemoteOrbs(byte packed, byte sequence)
+        {
+            if (body && body.hasEffectiveAuthority)
             {
-                if (instances[i]) Object.Destroy(instances[i]);
-                instances[i] = null;
+                return;
             }
+            // Signed difference handles wraparound: 2 after 250 gives 8 and is accepted, 250 after
+            // 2 gives -8 and is dropped. A receiver still at 0 accepts anything.
+            if (unchecked((sbyte)(sequence - orbSequence)) <= 0 && orbSequence != 0)
+            {
+                return;
+            }
+            orbSequence = sequence;
+            orbCount = Elements.Unpack(packed, orbs);
+        }
+
+        public float GetCooldown(SpellId spell)
+        {
+            return cooldowns[(byte)spell];
+        }
+
+        public float GetCooldownTotal(SpellId spell)
+        {
+            return cooldownTotals[(byte)spell];
+        }
+
+        public float ManaCost(SpellId spell)
+        {
+            var def = SpellBook.Get(spell);
+            return def != null && WeaveConfig.Mana.Enabled.Value ? def.manaCost.Value : 0f;
+        }
+
+        public bool IsSpellReady(SpellId spell)
+        {
+            return spell != SpellId.None && cooldowns[(byte)spell] <= 0f && globalDelay <= 0f && mana >= ManaCost(spell);
+        }
+
+        public float ScaledCooldown(SpellId spell)
+        {
+            var def = SpellBook.Get(spell);
+            var baseCooldown = def != null ? def.cooldown.Value : 0f;
+            var primary = body && body.skillLocator ? body.skillLocator.primary : null;
+            if (!primary)
+            {
+                return baseCooldown;
+            }
+            // Uses the primary skill's scaling, never goes below 0.5 seconds, and never above the
+            // base: base 10, scale 0.5, flat 1 gives 4.
+            return Mathf.Min(baseCooldown, Mathf.Max(0.5f, baseCooldown * primary.cooldownScale - primary.flatCooldownReduction));
+        }
+
+        public void CommitCast(SpellId spell)
+        {
+            var cooldown = ScaledCooldown(spell);
+            cooldowns[(byte)spell] = cooldown;
+            cooldownTotals[(byte)spell] = cooldown;
+            globalDelay = WeaveConfig.Cast.GlobalDelay.Value;
+            // Cost is read now, so a setting changed since the readiness check applies here.
+            mana -= ManaCost(spell);
+            LastCast = spell;
+            CastCount++;
+            // Clearing also publishes, so other machines see the orbs spent.
+            ClearOrbsAuthority();
+        }
+
+        public Element NextBoltElement()
+        {
+            if (WeaveConfig.Bolt.ElementMode.Value == BoltElementMode.DominantOrb)
+            {
+                var ice = CountOrbs(Element.Ice);
+                var lightning = CountOrbs(Element.Lightning);
+                var fire = CountOrbs(Element.Fire);
+                var max = Mathf.Max(ice, Mathf.Max(lightning, fire));
+                // A tie for most orbs, or no orbs, falls back to the cycle.
+                var leaders = (ice == max ? 1 : 0) + (lightning == max ? 1 : 0) + (fire == max ? 1 : 0);
+                if (max > 0 && leaders == 1)
+                {
+                    return ice == max ? Element.Ice : lightning == max ? Element.Lightning : Element.Fire;
+                }
+            }
+
+            // Cycles Fire, Lightning, Ice; the counter only advances on the fallback path.
+            var element = (boltCycle % 3) == 0 ? Element.Fire : (boltCycle % 3) == 1 ? Element.Lightning : Element.Ice;
+            boltCycle++;
+            return element;
+        }
+
+        public int NextHand()
+        {
+            var hand = boltHand;
+            // Alternates 0 and 1.
+            boltHand = 1 - boltHand;
+            return hand;
+        }
+
+        public bool HasWeavePrimary()
+        {
+            var skill = body && body.skillLocator ? body.skillLocator.primary : null;
+            return skill && skill.skillDef is ElementalWeave.Skills.WeavePrimarySkillDef;
+        }
+
+        private readonly System.Collections.Generic.List<CharacterMaster> imps = new System.Collections.Generic.List<CharacterMaster>();
+
+        public void ReplaceImpsServer(System.Collections.Generic.List<CharacterMaster> newImps)
+        {
+            // Earlier imps are killed before the new set is tracked, so at most one batch is alive
+            // per controller.
+            foreach (var master in imps)
+            {
+                if (master)
+                {
+                    master.TrueKill();
+                }
+            }
+            imps.Clear();
+            imps.AddRange(newImps);
         }
     }
 }
