@@ -23,7 +23,7 @@ namespace ElementalWeave
 
             // Section names are repeated as Section constants in the nested classes below. The two
             // copies must match exactly, or code that looks entries up by section will miss them.
-            const string gen = "00 General";
+            const string gen = General.Section;
             General.AutoCastWithoutWeavePrimary = B(gen, "AutoCastWithoutWeavePrimary", true,
                 "Если на ЛКМ стоит обычная атака Artificer (не «Стихийный заряд»), заклинание кастуется само, как только собрана третья сфера. Так сферы можно брать и со штатными атаками.");
             General.RequireFreshClick = B(gen, "RequireFreshClick", true,
@@ -40,7 +40,7 @@ namespace ElementalWeave
             General.ConfigVersion = B(gen, "ConfigVersion", 0,
                 "Служебное: версия этого файла настроек. Не меняйте — по ней мод переносит старые значения по умолчанию на новые.");
 
-            const string keys = "07 Orb Keys";
+            const string keys = Keys.Section;
             // KeyboardShortcut.Empty means "use the slot key", so an empty value is a valid
             // setting, not a missing one.
             Keys.IceOrb = B(keys, "IceOrbKey", KeyboardShortcut.Empty,
@@ -52,7 +52,7 @@ namespace ElementalWeave
 
             // Sections are bound in source order, not by their number prefix. The "07"/"08"
             // prefixes only control how BepInEx sorts sections in the written file.
-            const string teleport = "08 Passive - Teleport";
+            const string teleport = Teleport.Section;
             Teleport.Cooldown = B(teleport, "Cooldown", 10f,
                 "Откат телепорта, с. Сокращается предметами, ускоряющими все навыки (Alien Head, Purity, Brainstalks...).");
             Teleport.Distance = B(teleport, "Distance", 22f,
@@ -67,17 +67,17 @@ namespace ElementalWeave
                 "Сначала тратить дополнительные прыжки (Hopoo Feather и т.п.), и только потом телепортироваться. По умолчанию прыжок в воздухе сразу телепортирует, а прыжки тратятся, пока телепорт на откате.");
             Teleport.ShowHudIcon = B(teleport, "ShowHudIcon", true, "Показывать иконку телепорта с откатом рядом с панелью навыков.");
 
-            const string cast = "01 Cast";
+            const string cast = Cast.Section;
             Cast.GlobalDelay = B(cast, "GlobalDelay", 0.5f,
                 "Общая задержка между любыми двумя кастами заклинаний, с.");
 
-            const string mana = "02 Mana";
+            const string mana = Mana.Section;
             Mana.Enabled = B(mana, "Enabled", false,
                 "Включить ресурс «мана» с полоской в HUD. Выключено по умолчанию: в RoR2 заклинания и так ограничены откатами, а мана с фиксированной регенерацией не масштабируется предметами (см. README).");
             Mana.Max = B(mana, "Max", 100f, "Максимум маны.");
             Mana.Regen = B(mana, "Regen", 5f, "Восстановление маны в секунду.");
 
-            const string bolt = "03 Primary - Elemental Bolt";
+            const string bolt = Bolt.Section;
             Bolt.Damage = B(bolt, "Damage", 1.6f, "Урон заряда с рук (1.6 = 160%).");
             Bolt.Proc = B(bolt, "ProcCoefficient", 1f, "Proc coefficient заряда (и его взрыва).");
             Bolt.Duration = B(bolt, "BaseDuration", 0.55f, "Время одного выстрела, с (делится на скорость атаки). 0.55 = ~1.8 выстрела в секунду.");
@@ -86,16 +86,16 @@ namespace ElementalWeave
             Bolt.ElementMode = B(bolt, "ElementMode", BoltElementMode.Cycle,
                 "Стихия заряда. Cycle: огонь → молния → лёд по кругу (в RoR2 нет стихийных статов урона). DominantOrb: стихия, сфер которой сейчас больше всего (при равенстве — по кругу).");
 
-            const string ice = "04 Secondary - Ice Orb";
+            const string ice = IceOrb.Section;
             // The orb sections bind here; the values are stored in IceOrb, LightningOrb and FireOrb.
             IceOrb.Cooldown = B(ice, "Cooldown", 0.25f,
                 "Откат вызова сферы льда, с. Сфера урона не наносит, только копится (максимум 3, новая вытесняет самую старую).");
-            const string lightning = "05 Utility - Lightning Orb";
+            const string lightning = LightningOrb.Section;
             LightningOrb.Cooldown = B(lightning, "Cooldown", 0.25f, "Откат вызова сферы молнии, с.");
-            const string fire = "06 Special - Fire Orb";
+            const string fire = FireOrb.Section;
             FireOrb.Cooldown = B(fire, "Cooldown", 0.25f, "Откат вызова сферы огня, с.");
 
-            const string s1 = "Spell 01 - Icicle (Ice+Ice+Ice)";
+            const string s1 = Icicle.Section;
             Icicle.Cooldown = B(s1, "Cooldown", 5f, "Откат, с. Сокращается предметами, ускоряющими все навыки.");
             Icicle.ManaCost = B(s1, "ManaCost", 18f, "Стоимость в мане (если мана включена).");
             Icicle.Damage = B(s1, "Damage", 5f, "Урон каждому врагу на пути (5 = 500%).");
@@ -105,7 +105,7 @@ namespace ElementalWeave
             Icicle.Radius = B(s1, "Radius", 1.2f, "Толщина сосульки для попаданий, м.");
             Icicle.StunDuration = B(s1, "StunDuration", 1.5f, "Оглушение обычных врагов, с (штатное оглушение; боссов и мини-боссов не оглушает).");
 
-            const string s2 = "Spell 02 - Vanish (Ice+Ice+Lightning)";
+            const string s2 = Vanish.Section;
             Vanish.Cooldown = B(s2, "Cooldown", 18f, "Откат, с. Сокращается предметами, ускоряющими все навыки.");
             Vanish.ManaCost = B(s2, "ManaCost", 32f, "Стоимость в мане.");
             Vanish.Duration = B(s2, "Duration", 3f, "Длительность невидимости (штатная маскировка Cloak), с.");
@@ -115,7 +115,7 @@ namespace ElementalWeave
             Vanish.TickProc = B(s2, "TickProcCoefficient", 0.3f, "Proc coefficient периодического тика.");
             Vanish.CloakSpeed = B(s2, "CloakSpeed", false, "Дополнительно давать штатный бафф скорости невидимости (CloakSpeed, как у Old War Stealthkit).");
 
-            const string s3 = "Spell 03 - Ice Wall (Ice+Ice+Fire)";
+            const string s3 = IceWall.Section;
             IceWall.Cooldown = B(s3, "Cooldown", 15f, "Откат, с. Сокращается предметами, ускоряющими все навыки.");
             IceWall.ManaCost = B(s3, "ManaCost", 28f, "Стоимость в мане.");
             IceWall.Duration = B(s3, "Duration", 5f, "Время жизни стены, с.");
@@ -142,7 +142,7 @@ namespace ElementalWeave
             IceWall.BreakSpread = B(s3, "BreakSpread", 1.2f,
                 "Шпили ломаются не разом: разброс момента разрушения, с (случайный порядок в этом окне после Duration).");
 
-            const string s4 = "Spell 04 - Vortex (Lightning x3)";
+            const string s4 = Vortex.Section;
             Vortex.Cooldown = B(s4, "Cooldown", 15f, "Откат, с. Сокращается предметами, ускоряющими все навыки.");
             Vortex.ManaCost = B(s4, "ManaCost", 22f, "Стоимость в мане.");
             Vortex.Range = B(s4, "Range", 70f, "Максимальная дальность точки прицела, м.");
@@ -153,7 +153,7 @@ namespace ElementalWeave
             Vortex.Radius = B(s4, "Radius", 10f, "Радиус взрыва, м.");
             Vortex.Proc = B(s4, "ProcCoefficient", 1f, "Proc coefficient взрыва.");
 
-            const string s5 = "Spell 05 - Tornado (Lightning+Lightning+Ice)";
+            const string s5 = Tornado.Section;
             Tornado.Cooldown = B(s5, "Cooldown", 11f, "Откат, с. Сокращается предметами, ускоряющими все навыки.");
             Tornado.ManaCost = B(s5, "ManaCost", 25f, "Стоимость в мане.");
             Tornado.Speed = B(s5, "Speed", 14f, "Скорость торнадо, м/с.");
@@ -166,7 +166,7 @@ namespace ElementalWeave
             Tornado.TickProc = B(s5, "TickProcCoefficient", 0.3f, "Proc coefficient периодического удара.");
             Tornado.DragStrength = B(s5, "DragStrength", 6f, "Сила подтягивания пойманных врагов к центру, м/с (сверх скорости самого торнадо).");
 
-            const string s6 = "Spell 06 - Mark (Lightning+Lightning+Fire)";
+            const string s6 = Mark.Section;
             Mark.Cooldown = B(s6, "Cooldown", 18f, "Откат, с. Сокращается предметами, ускоряющими все навыки.");
             Mark.ManaCost = B(s6, "ManaCost", 18f, "Стоимость в мане.");
             Mark.Duration = B(s6, "Duration", 8f, "Длительность метки, с.");
@@ -175,7 +175,7 @@ namespace ElementalWeave
             Mark.AllyRange = B(s6, "AllyRange", 60f, "Дальность выбора союзника под прицелом, м. Нет союзника под прицелом — метка на себя.");
             Mark.AllyAimAngle = B(s6, "AllyAimAngle", 12f, "Угол от прицела, в котором ищется союзник, градусы.");
 
-            const string s7 = "Spell 07 - Fire Imps (Fire+Fire+Ice)";
+            const string s7 = Imps.Section;
             Imps.Cooldown = B(s7, "Cooldown", 24f, "Откат, с. Сокращается предметами, ускоряющими все навыки.");
             Imps.ManaCost = B(s7, "ManaCost", 15f, "Стоимость в мане.");
             Imps.Count = B(s7, "Count", 2, "Число призываемых существ.");
@@ -188,7 +188,7 @@ namespace ElementalWeave
             Imps.MasterPrefab = B(s7, "MasterPrefab", "RoR2/Base/Wisp/WispMaster.prefab",
                 "Addressables-ключ мастера призыва. По умолчанию малый сгусток (летает и стреляет огнём). Можно, например, RoR2/Base/Imp/ImpMaster.prefab (но бес дерётся в ближнем бою).");
 
-            const string s8 = "Spell 08 - Meteor (Fire+Fire+Lightning)";
+            const string s8 = Meteor.Section;
             Meteor.Cooldown = B(s8, "Cooldown", 14f, "Откат, с. Сокращается предметами, ускоряющими все навыки.");
             Meteor.ManaCost = B(s8, "ManaCost", 32f, "Стоимость в мане.");
             Meteor.FallTime = B(s8, "FallTime", 0.55f, "Время падения из-за спины до земли, с.");
@@ -207,7 +207,7 @@ namespace ElementalWeave
             Meteor.Radius = B(s8, "Radius", 10f, "Радиус финального взрыва, м.");
             Meteor.Proc = B(s8, "ProcCoefficient", 1f, "Proc coefficient удара о землю и финального взрыва.");
 
-            const string s9 = "Spell 09 - Sun Beam (Fire x3)";
+            const string s9 = SunBeam.Section;
             SunBeam.Cooldown = B(s9, "Cooldown", 20f, "Откат, с. Сокращается предметами, ускоряющими все навыки.");
             SunBeam.ManaCost = B(s9, "ManaCost", 28f, "Стоимость в мане.");
             SunBeam.Range = B(s9, "Range", 200f, "Максимальная дальность точки прицела, м.");
@@ -216,7 +216,7 @@ namespace ElementalWeave
             SunBeam.Radius = B(s9, "Radius", 8f, "Радиус взрыва, м.");
             SunBeam.Proc = B(s9, "ProcCoefficient", 1f, "Proc coefficient взрыва.");
 
-            const string s10 = "Spell 10 - Wave (Ice+Lightning+Fire)";
+            const string s10 = Wave.Section;
             Wave.Cooldown = B(s10, "Cooldown", 15f, "Откат, с. Сокращается предметами, ускоряющими все навыки.");
             Wave.ManaCost = B(s10, "ManaCost", 45f, "Стоимость в мане.");
             Wave.Speed = B(s10, "Speed", 30f, "Скорость фронта волны, м/с.");
